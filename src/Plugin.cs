@@ -1,9 +1,83 @@
 using System;
+using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Unity.IL2CPP;
+using HarmonyLib;
 using SpellBrigadeElements.Core;
+using SpellBrigadeElements.Game;
 using UnityEngine;
 
 namespace SpellBrigadeElements;
+
+/// <summary>
+/// The plugin BepInEx starts: binds the config, installs the patches, registers the elements and
+/// runs every per-frame part through one behaviour.
+/// </summary>
+[BepInPlugin(Guid, Name, Version)]
+public class Plugin : BasePlugin
+{
+    public const string Guid = "SpellBrigadeElements";
+    public const string Name = "Elements";
+    public const string Version = "0.6.0";
+
+    internal static Harmony Harmony = new(Guid);
+
+    public override void Load()
+    {
+        ModConfig.Init(Config);
+        ModLog.Init(Log);
+        Hooks.InstallAll();
+        if (!ModConfig.AnyEnabled) return;
+        KitSelfTest.Register();
+        AddComponent<Driver>();
+        ModLog.Info($"{Name} {Version} loaded.");
+    }
+
+    /// <summary>The per-frame parts, in the order a frame needs them.</summary>
+    internal sealed class Driver : MonoBehaviour
+    {
+        private bool _inMission;
+
+        private void Update()
+        {
+            // The game fills its element table as it starts; the elements go in once it exists.
+            if (ElementCombiner.Combinations != null) Registry.Register();
+            Run("hotkeys", TestHotkeys.Update);
+            Run("self-test", SelfTest.Tick);
+            Run("coop", CoopGuard.Tick);
+            Run("earth", () => EarthBursts.Update(Time.time));
+            Run("air", () => AirLift.Update(Time.time));
+            Run("sprites", EarthSprites.Tick);
+            Run("spikes", () => EarthSpikes.Tick(Visuals.Root));
+            Run("stoneskin-bar", Stoneskin.UpdateBar);
+            MissionEnd();
+        }
+
+        private void LateUpdate() => Run("air-late", () => AirLift.LateUpdate(Time.time));
+
+        /// <summary>When the local player is gone, the run is over: its cracks, flights, copies and looks go.</summary>
+        private void MissionEnd()
+        {
+            bool playing = PlayerAccess.Local(Time.unscaledTime) != null;
+            if (playing || !_inMission) { _inMission = playing; return; }
+            _inMission = false;
+            Run("clear", () =>
+            {
+                EarthBursts.Clear();
+                AirLift.Clear();
+                EarthSprites.Clear();
+                ElementLook.Clear();
+                ModLog.Info("Mission over: Earth and Air state cleared.");
+            });
+        }
+
+        private static void Run(string key, Action part)
+        {
+            try { part(); }
+            catch (Exception e) { ModLog.ErrorThrottled(key, e, Time.unscaledTime, 10f); }
+        }
+    }
+}
 
 /// <summary>
 /// Names the mod's own damage while it is being dealt: an Earth burst, an Air landing thud

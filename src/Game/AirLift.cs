@@ -44,9 +44,9 @@ namespace SpellBrigadeElements.Game
             // 0.4 and 2.5 becomes 1. The last argument sits in the same slot as
             // ElementScale.NoLanding in OnAirHit.
             LiftResult result = Air.Hit(
-                key, p.x, p.z, damage: 1f, isDouble: false, burning: true, corrupted: false,
+                key, p.x, p.z, hitDamage: 1f, isDouble: false, canLift: true, elite: false,
                 now: Time.time, t: _tuning, payload: payload,
-                strength: float.IsNaN(strength) || strength <= 0f ? 1f : Math.Min(1f, strength),
+                scale: float.IsNaN(strength) || strength <= 0f ? 1f : Math.Min(1f, strength),
                 true);
             if (result != LiftResult.Lifted)
             {
@@ -122,8 +122,8 @@ namespace SpellBrigadeElements.Game
                 Vector3 pos = target.transform.position;
                 LiftResult result = Air.Hit(
                     key, pos.x, pos.z, damage, isDouble,
-                    burning: burning, corrupted: false, now, _tuning, payload,
-                    strength: ElementScale.Strength, ElementScale.NoLanding);
+                    canLift: burning, elite: false, now, _tuning, payload,
+                    scale: ElementScale.Strength, ElementScale.NoLanding);
 
                 // The freeze stack is added only for a new flight with a payload, and Release
                 // removes it under the same FreezeSource key.
@@ -146,7 +146,7 @@ namespace SpellBrigadeElements.Game
                 }
 
                 // The message cap counts only logged hits, at most 8 per session.
-                if (ModConfig.VerboseLog.Value && result != LiftResult.NotApplied && _logged < 8)
+                if (ModConfig.VerboseLog.Value && result != LiftResult.Ignored && _logged < 8)
                 {
                     _logged++;
                     string who = payload?.Enemy != null ? payload.Enemy.EnemyType.ToString() : ((UnityEngine.Object)target.gameObject).name;
@@ -400,8 +400,7 @@ namespace SpellBrigadeElements.Game
             {
                 _loggedLandings++;
                 ModLog.Info(FormattableString.Invariant(
-                    $"Air: {(landing.Slam ? "slam" : "thud")} for {landing.Damage:0.#} hit {inRange.Count} enemy(ies) within {landing.Radius:0.#} " +
-                    $"({skippedCap} skipped by the overlap cap, {found.Count} in range, max {cap})."));
+                    $"Air: {(landing.Slam ? "slam" : "thud")} for {landing.Damage:0.#} hit {inRange.Count} enemy(ies) within {landing.Radius:0.#} ({skippedCap} skipped by the overlap cap, {found.Count} in range, max {cap})."));
             }
         }
 

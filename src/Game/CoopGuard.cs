@@ -65,6 +65,54 @@ internal static class CoopGuard
         _hostAnswer = null; _sentOnce = false; _lastSent = true; _nextHello = 0; _nextCheck = 0;
     }
 
+    /// <summary>
+    /// Each frame: registers the handler on a new session, then the client says hello every
+    /// HelloEvery seconds and follows the host's answer, and the host judges every CheckEvery
+    /// seconds and tells everyone who said hello when its judgement changes. Leaving a session
+    /// resets everything and opens the guard.
+    /// </summary>
+    public static void Tick()
+    {
+        var nm = NetworkManager.Singleton;
+        if (nm == null || !(nm.IsServer || nm.IsClient) || nm.CustomMessagingManager == null)
+        {
+            if (_registeredOn != System.IntPtr.Zero) Reset();
+            Set(true, "alone", null);
+            return;
+        }
+        var cmm = nm.CustomMessagingManager;
+        if (_registeredOn != cmm.Pointer)
+        {
+            Reset();
+            _handler ??= OnReceived;
+            cmm.RegisterNamedMessageHandler(MessageName, _handler);
+            _registeredOn = cmm.Pointer;
+        }
+        float now = Time.unscaledTime;
+        if (nm.IsServer)
+        {
+            if (now < _nextCheck) return;
+            _nextCheck = now + CheckEvery;
+            var missing = new List<ulong>();
+            foreach (var id in PlayerAccess.ClientIds(now))
+                if (id != nm.LocalClientId && !SaidHello.Contains(id)) missing.Add(id);
+            bool everyone = missing.Count == 0;
+            Set(everyone, "host", $"Co-op (host): player(s) {string.Join(", ", missing)} don't have Elements; Earth and Air are off.");
+            if (_sentOnce && everyone == _lastSent) return;
+            _sentOnce = true;
+            _lastSent = everyone;
+            foreach (var id in SaidHello) Send(cmm, id, CoopHello.Answer(everyone));
+            return;
+        }
+        if (now >= _nextHello)
+        {
+            _nextHello = now + HelloEvery;
+            Send(cmm, ServerClientId, CoopHello.Hello);
+        }
+        // No answer yet leaves the guard open, as before any decision.
+        Set(_hostAnswer ?? true, "client", "Co-op (client): the host says not everyone has Elements; Earth and Air are off.");
+    }
+
     // Both sides run this: the host answers hellos, the client notes answers.
     private static void Send(CustomMessagingManager cmm, ulong to, string payload)
     {

@@ -308,7 +308,7 @@ namespace SpellBrigadeElements.Game
                 // Combine gives null when the mod has no rule for this pair.
                 var combined = SpellBrigadeElements.Core.NewElements.Combine((int)currentElement, (int)newElement);
                 // while the test hotkeys switch elements, one new element simply replaces another
-                if (combined == null && TestHotkeys.Switching && Elements.IsNew(currentElement) && Elements.IsNew(newElement))
+                if (TestHotkeys.Switching && Elements.IsNew(currentElement) && Elements.IsNew(newElement))
                     combined = (int)newElement;
                 // No mod rule: the game combines the elements itself.
                 if (combined == null) return true;
@@ -388,7 +388,7 @@ namespace SpellBrigadeElements.Game
                 // type name, and a failure leaves "-".
                 try { spell = damageInfo?.TryCast<PlayerSpellDamageInfo>()?.Spell.ToString() ?? damageInfo?.GetIl2CppType().Name ?? "-"; } catch { }
                 ModLog.Warn($"Hitbox.Hit threw ({_hitErrors}) on a {Elements.DisplayName(damageInfo?.Element ?? 0)} hit from {spell} " +
-                            $"(mod hit: {AirLift.Landing != AirLift.Result.None}): {__exception}");
+                            $"(mod hit: {AirLift.Landing != 0}): {__exception}");
             }
             return __exception;
         }
