@@ -35,7 +35,7 @@ namespace BepInEx
         /// <summary>Points every path into a game folder (the host does this before loading plugins).</summary>
         public static void SetGameRootPath(string gameRootPath) => GameRootPath = Path.GetFullPath(gameRootPath);
 
-        public static string GameRootPath { get; private set; } = Directory.GetCurrentDirectory();
+        private static string GameRootPath { get; set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
@@ -93,7 +93,7 @@ namespace BepInEx.Configuration
             else if (saveOnInit) Save();
         }
 
-        public string ConfigFilePath { get; }
+        private string ConfigFilePath { get; }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -126,7 +126,7 @@ namespace BepInEx.Configuration
         }
 
         /// <summary>Writes every setting, by section, each with its description and default as comments.</summary>
-        public void Save()
+        internal void Save()
         {
             var sb = new StringBuilder();
             var sections = _entries.Select(e => e.Section).Concat(_orphans.Keys.Select(k => k.Section))

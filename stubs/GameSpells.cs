@@ -138,6 +138,9 @@ public class SpellCaster : MonoBehaviour
         var config = SpellConfiguration.Find(spell);
         var container = config == null ? null : config.PrefabContainer;
         var projectile = Spawn(container == null ? null : container.GetPrefab(element), target.transform.position);
+        // A wind spell's projectile sounds like its element.
+        var sound = projectile == null ? null : projectile.GetComponent<TornadoSoundPlayer>();
+        if (sound != null) sound.SetElementParameter(element);
         var identity = GetComponent<GameplayPlayerIdentity>();
         var hit = new PlayerSpellDamageInfo(identity == null ? 0UL : identity.OwnerClientId, spell, new IPlayerStats(playerStats.Pointer))
         {

@@ -10,17 +10,12 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public T this[int index]
-        {
-            get => _items[index];
-            set => _items[index] = value;
-        }
+        public T this[int index] => _items[index];
 
         public void Add(T item) => _items.Add(item);
         public bool Remove(T item) => _items.Remove(item);
         public void RemoveAt(int index) => _items.RemoveAt(index);
         public bool Contains(T item) => _items.Contains(item);
-        public void Clear() => _items.Clear();
 
         public System.Collections.Generic.List<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
     }
@@ -31,11 +26,7 @@ namespace Il2CppSystem.Collections.Generic
 
         public int Count => _items.Count;
 
-        public TValue this[TKey key]
-        {
-            get => _items[key];
-            set => _items[key] = value;
-        }
+        public TValue this[TKey key] => _items[key];
 
         public void Add(TKey key, TValue value) => _items.Add(key, value);
         public bool ContainsKey(TKey key) => _items.ContainsKey(key);
@@ -54,7 +45,6 @@ namespace Il2CppSystem.Collections.Generic
 
         public bool Add(T item) => _items.Add(item);
         public bool Contains(T item) => _items.Contains(item);
-        public bool Remove(T item) => _items.Remove(item);
 
         public System.Collections.Generic.HashSet<T>.Enumerator GetEnumerator() => _items.GetEnumerator();
     }

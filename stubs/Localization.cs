@@ -96,7 +96,7 @@ namespace UnityEngine.Localization.Components
             RefreshString();
         }
 
-        public void RefreshString()
+        private void RefreshString()
         {
             if (!enabled || !gameObject.activeInHierarchy || string.IsNullOrEmpty(_entry)) return;
             var label = GetComponent<TMP_Text>() ?? GetComponentInChildren<TMP_Text>(true);

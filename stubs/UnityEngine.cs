@@ -12,6 +12,7 @@ using UnityEngine.SceneManagement;
 // The host builds the game's content (prefab assets, shaders, graph assets) through the stand-in's
 // internal hooks, which have no public counterpart in the engine.
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("GameHost")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("SpellBrigadeElements.Tests")]
 
 namespace UnityEngine
 {

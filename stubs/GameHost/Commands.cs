@@ -10,6 +10,7 @@ using SpellBrigadeTestKit;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.VFX;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.Localization.Components;
@@ -454,6 +455,14 @@ internal static class Commands
             Print($"  {ps.name} particles start {Gradient(ps.main.startColor)}{(life.enabled ? " over life " + Gradient(life.color) : "")}");
         }
         foreach (var light in root.GetComponentsInChildren<Light>(true)) Print($"  {light.name} light {F(light.color)}");
+        foreach (var sound in root.GetComponentsInChildren<TornadoSoundPlayer>(true))
+            Print($"  {sound.name} tornado sound element {(ElementType)(int)sound.elementParameter}");
+        foreach (var vfx in root.GetComponentsInChildren<VisualEffect>(true))
+        {
+            int life = Shader.IdOf("ColorOverLifeTime"), colour = Shader.IdOf("Color");
+            var v = vfx.GetVector4(colour);
+            Print($"  {vfx.name} vfx {vfx.visualEffectAsset?.name} colour over life {(vfx.HasGradient(life) ? Keys(vfx.GetGradient(life)) : "-")}, colour {F(new Color(v.x, v.y, v.z))}");
+        }
         foreach (var dice in root.GetComponentsInChildren<Dice>(true))
             Print($"  {dice.name} dice emission {F(dice.emissionColor)}, indicator {dice.dangerIndicator?.name}, explosion {dice.explosionVfx?.name}, charge {dice.chargeVfx?.name}");
     }

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Text;
 using TMPro;
 using UnityEngine;
+using UnityEngine.VFX;
 using UnityEngine.Localization.Components;
 using UnityEngine.Localization.Settings;
 using UnityEngine.UI;
@@ -188,7 +189,23 @@ internal static class Content
         flash.GetComponent<ParticleSystemRenderer>().sharedMaterial = Mat(name + "_Impact", colour);
         impact.AddComponent<DestroyAfterPlaying>();
         root.AddComponent<TrailAndParticleResetter>();
+        if (name.StartsWith("Clap_")) Graph(root, colour);
+        if (name.StartsWith("Gust_")) root.AddComponent<TornadoSoundPlayer>();
         return root;
+    }
+
+    /// <summary>The clap's VFX graph: a colour over its life and a colour, in the colour given.</summary>
+    private static void Graph(GameObject root, Color colour)
+    {
+        var asset = new VisualEffectAsset { name = "ClapGraph" };
+        var life = new Gradient();
+        life.SetKeys(new[] { new GradientColorKey(colour, 0f), new GradientColorKey(Color.white, 1f) },
+                     new[] { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(0f, 1f) });
+        asset._gradients[Shader.IdOf("ColorOverLifeTime")] = life;
+        asset._vectors[Shader.IdOf("Color")] = new Vector4(colour.r, colour.g, colour.b, 1f);
+        var vfx = Node("Vfx", root.transform);
+        vfx.AddComponent<VFXRenderer>();
+        vfx.AddComponent<VisualEffect>().visualEffectAsset = asset;
     }
 
     /// <summary>A small effect prefab: a particle system (or a line) in one colour.</summary>
