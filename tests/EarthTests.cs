@@ -32,6 +32,16 @@ public class EarthTests
     }
 
     [Fact]
+    public void ABurstHitsAtMostBurstMaxTargetsNearestFirst()
+    {
+        var output = Host.Run("start Clap\nenemy far 1.5 0\nenemy a 0 0\nenemy near 0.5 0\ninfuse Clap Earth\ncast Clap a 40\nwait 1.1\n",
+            "[Earth]\nBurstMaxTargets = 2\n");
+        Assert.Contains("a takes 12 (Normal, Earth burst)", output);
+        Assert.Contains("near takes 12 (Normal, Earth burst)", output);
+        Assert.DoesNotContain("far takes", output);
+    }
+
+    [Fact]
     public void BurstsFillTheLocalShieldWhichTakesHitsFirstThenCrumbles()
     {
         var output = Host.Run(Crack + "hurt 30\nstatus\nhurt 30\nstatus\nwait 7\nstatus\n");

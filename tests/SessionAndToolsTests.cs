@@ -97,6 +97,11 @@ public class SessionAndToolsTests
         Assert.DoesNotContain("Air thud", output);
         Assert.Contains("ElementScale: strength 1, no landing false", output);
 
+        // At most 40 show-only cracks wait at once.
+        var many = Host.Run("start Clap\n" + string.Concat(System.Linq.Enumerable.Repeat("api earth-at 0 0 1\n", 41)));
+        Assert.Equal(40, Regex.Matches(many, @"ShowEarthAt\(\(0, 0\), 1\): true").Count);
+        Assert.Contains("ShowEarthAt((0, 0), 1): false", many);
+
         var off = Host.Run("start Clap\nenemy a 0 0\napi earth a 2\napi air a 1\n", "[General]\nEarth = false\n");
         Assert.Contains("ShowEarth(a, 2): false", off);
         Assert.Contains("ShowAir(a, 1): true", off);
