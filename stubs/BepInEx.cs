@@ -223,9 +223,6 @@ namespace BepInEx.Configuration
 
         internal abstract string GetSerializedValue();
 
-        /// <summary>Takes the value from the file's text; text that doesn't parse leaves the value as it is.</summary>
-        internal abstract void SetSerializedValue(string text);
-
         /// <summary>A value as the file writes it: invariant culture, booleans in lower case.</summary>
         internal static string Serialize(object value) => value switch
         {
@@ -263,7 +260,8 @@ namespace BepInEx.Configuration
 
         internal override string GetSerializedValue() => Serialize(_value);
 
-        internal override void SetSerializedValue(string text)
+        /// <summary>Takes the value from the file's text; text that doesn't parse leaves the value as it is.</summary>
+        internal void SetSerializedValue(string text)
         {
             try
             {
@@ -286,7 +284,6 @@ namespace BepInEx.Logging
     [Flags]
     public enum LogLevel
     {
-        None = 0,
         Fatal = 1,
         Error = 2,
         Warning = 4,

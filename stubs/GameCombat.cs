@@ -169,7 +169,6 @@ public class EnemyHealthContainer : HealthContainer
 public enum EnemyType
 {
     Minion = 0,
-    Elite = 1,
     Boss = 2,
 }
 

@@ -11,7 +11,6 @@ using Object = UnityEngine.Object;
 
 public enum StoreType
 {
-    Spell = 0,
     Infusion = 1,
 }
 

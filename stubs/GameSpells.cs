@@ -239,10 +239,6 @@ public enum Element
 {
     Normal = 0,
     Fire = 1,
-    Lightning = 2,
-    Acid = 3,
-    Ice = 4,
-    Dark = 5,
     Air = 6,
 }
 

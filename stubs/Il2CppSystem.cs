@@ -41,8 +41,6 @@ namespace Il2CppSystem.Collections.Generic
     {
         private readonly System.Collections.Generic.HashSet<T> _items = new();
 
-        public int Count => _items.Count;
-
         public bool Add(T item) => _items.Add(item);
         public bool Contains(T item) => _items.Contains(item);
 

@@ -204,8 +204,6 @@ namespace UnityEngine
             return null!;
         }
 
-        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
-
         public T[] GetComponentsInChildren<T>(bool includeInactive)
         {
             var found = new List<T>();
@@ -255,8 +253,6 @@ namespace UnityEngine
         public Component GetComponentInChildren(Il2CppSystem.Type type, bool includeInactive)
             => _gameObject.GetComponentInChildren(type, includeInactive);
 
-        public T[] GetComponentsInChildren<T>() => _gameObject.GetComponentsInChildren<T>();
-
         public T[] GetComponentsInChildren<T>(bool includeInactive) => _gameObject.GetComponentsInChildren<T>(includeInactive);
 
         public T GetComponentInParent<T>() => _gameObject.GetComponentInParent<T>();
@@ -304,10 +300,6 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public int childCount => _children.Count;
-
-        public Transform GetChild(int index) => _children[index];
 
         public int GetSiblingIndex() => _parent is null ? 0 : _parent._children.IndexOf(this);
 
@@ -359,8 +351,6 @@ namespace UnityEngine
         }
 
         private static float Div(float a, float b) => b == 0f ? 0f : a / b;
-
-        public void SetParent(Transform parent) => SetParent(parent, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {

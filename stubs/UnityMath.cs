@@ -30,7 +30,6 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
-        public static Vector3 operator *(float d, Vector3 a) => new(a.x * d, a.y * d, a.z * d);
 
         public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2})", x, y, z);
     }
@@ -40,8 +39,6 @@ namespace UnityEngine
         public float x, y, z, w;
 
         public Vector4(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F2}, {1:F2}, {2:F2}, {3:F2})", x, y, z, w);
     }
 
     public struct Quaternion
@@ -81,8 +78,6 @@ namespace UnityEngine
             float dx = q.y * cz - q.z * cy, dy = q.z * cx - q.x * cz, dz = q.x * cy - q.y * cx;
             return new Vector3(v.x + 2f * (q.w * cx + dx), v.y + 2f * (q.w * cy + dy), v.z + 2f * (q.w * cz + dz));
         }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
     }
 
     public struct Color
@@ -111,8 +106,6 @@ namespace UnityEngine
         public byte r, g, b, a;
 
         public Color32(byte r, byte g, byte b, byte a) { this.r = r; this.g = g; this.b = b; this.a = a; }
-
-        public override string ToString() => $"RGBA({r}, {g}, {b}, {a})";
     }
 
     public struct Rect
@@ -125,8 +118,6 @@ namespace UnityEngine
         public float y { get => _y; set => _y = value; }
         public float width { get => _width; set => _width = value; }
         public float height { get => _height; set => _height = value; }
-
-        public override string ToString() => string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
     }
 
     /// <summary>An axis-aligned box, by centre and size.</summary>

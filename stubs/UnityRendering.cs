@@ -60,7 +60,6 @@ namespace UnityEngine
 
     public enum ColorSpace
     {
-        Gamma = 0,
         Linear = 1,
     }
 
@@ -494,13 +493,6 @@ namespace UnityEngine
         public int GetPropertyNameId(int propertyIndex) => _properties[propertyIndex].Id;
 
         public ShaderPropertyType GetPropertyType(int propertyIndex) => _properties[propertyIndex].Type;
-
-        internal bool Declares(int id, ShaderPropertyType type)
-        {
-            foreach (var p in _properties)
-                if (p.Id == id && p.Type == type) return true;
-            return false;
-        }
 
         internal bool Declares(int id)
         {

@@ -45,6 +45,8 @@ public class InfusionAndShopTests
         Assert.Contains(": Earth | Infuse this Spell with <b><color=#B07A3D>Earth</color></b>.", output);
         Assert.Contains(": Air | Infuse this Spell with <b><color=#9EBF8A>Air</color></b>.", output);
         Assert.Contains("the game's shop analytics failed", output);
+        // The pick's sound is the stand-in's (Fire for Earth).
+        Assert.Contains("sound Store/InfusionChosen/Fire, store event -", output);
         Assert.Contains("Clap is now Earth", output);
         Assert.Contains(": Magma | Infuse this <b><color=#FF731A>Fire</color></b> Spell with <b><color=#B07A3D>Earth</color></b> to make <b><color=#FF731A>Magma</color></b>.", output);
         // A spell on Earth: its own double, the Earth + Air pair, and the game's singles as their pairs.

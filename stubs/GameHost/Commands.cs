@@ -229,8 +229,10 @@ internal static class Commands
         if (n < 1 || n > store.offeredItems.Count) throw new Usage($"the shop has cards 1 to {store.offeredItems.Count}");
         var spell = store.storeInventoryGeneratorFactory.GetOrCreateInfusionStoreInventoryGenerator().GetSpellType();
         string title = n <= store.cards.Count ? TextOf(store.cards[n - 1].localizedTitle) : "?";
+        store.lastStoreEvent = null;
         store.ChooseItem(n - 1);
         Print($"picked card {n} ({title}): {spell} is now {ElementName(stats.GetElement(spell))}");
+        Print($"sound {store.soundPlayer?.lastPlayed ?? "-"}, store event {store.lastStoreEvent ?? "-"}");
         PrintSlot(spell);
     }
 
