@@ -109,8 +109,9 @@ internal static class CoopGuard
             _nextHello = now + HelloEvery;
             Send(cmm, ServerClientId, CoopHello.Hello);
         }
-        // No answer yet leaves the guard open, as before any decision.
-        Set(_hostAnswer ?? true, "client", "Co-op (client): the host says not everyone has Elements; Earth and Air are off.");
+        // No answer yet leaves the guard as it starts: open.
+        if (_hostAnswer != null)
+            Set(_hostAnswer.Value, "client", "Co-op (client): the host says not everyone has Elements; Earth and Air are off.");
     }
 
     // Both sides run this: the host answers hellos, the client notes answers.
