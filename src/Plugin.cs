@@ -55,7 +55,7 @@ public class Plugin : BasePlugin
 
         private void LateUpdate() => Run("air-late", () => AirLift.LateUpdate(Time.time));
 
-        /// <summary>When the local player is gone, the run is over: its cracks, flights, copies and looks go.</summary>
+        /// <summary>When the local player is gone, the run is over: its cracks, flights and sprite copies go, and the spell-look cache is emptied.</summary>
         private void MissionEnd()
         {
             bool playing = PlayerAccess.Local(Time.unscaledTime) != null;

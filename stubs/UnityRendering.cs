@@ -371,7 +371,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] _materials = Array.Empty<Material>();
-        internal MaterialPropertyBlock? _block = null;
 
         /// <summary>A copy of the renderer's material list; assign the edited copy back.</summary>
         public Material[] sharedMaterials
@@ -419,13 +418,11 @@ namespace UnityEngine
         /// <summary>The drawn box in the renderer's own space; empty unless it draws a mesh or sprite.</summary>
         internal virtual Bounds LocalBounds() => default;
 
-        public bool HasPropertyBlock() => _block is not null;
+        public bool HasPropertyBlock() => false;
 
         public void GetPropertyBlock(MaterialPropertyBlock properties)
         {
             properties._colors.Clear();
-            if (_block is null) return;
-            foreach (var pair in _block._colors) properties._colors[pair.Key] = pair.Value;
         }
     }
 

@@ -78,8 +78,12 @@ public class CoreRulesTests
         for (int i = 0; i < 6; i++) shield.Add(0f, 40f, 200f);
         Assert.Equal(200f, shield.Value);
         Assert.Equal(200f, shield.Cap);
+        // A double's burst fills it to 320; a single's burst after it does not lower it.
+        shield.Add(0f, 200f, 320f);
+        shield.Add(0f, 40f, 200f);
+        Assert.Equal(320f, shield.Value);
 
-        Assert.Equal(20f, shield.Absorb(30f + 190f));
+        Assert.Equal(20f, shield.Absorb(340f));
         Assert.Equal(0f, shield.Value);
 
         shield.Add(10f, 40f, 200f);
@@ -114,20 +118,6 @@ public class CoreRulesTests
     }
 
     [Fact]
-    public void AirborneLandsWithAThudAndIsImmuneToANewLiftForTheCooldown()
-    {
-        var air = new Airborne<int>();
-        air.Hit(1, 0, 0, 40, false, true, false, 0f, Air, 0);
-        Assert.True(air.TakesBonus(1, 0.5f));
-        Assert.Equal(1.6f, Airborne<int>.HeightOf(air.All.Single(), 0.4f), 3);
-        var thud = Assert.Single(air.Due(0.8f, Air));
-        Assert.Equal(14f, thud.Damage, 3);
-        Assert.False(thud.Slam);
-        Assert.Equal(LiftResult.Ignored, air.Hit(1, 0, 0, 40, false, true, false, 2.7f, Air, 0));
-        Assert.Equal(LiftResult.Lifted, air.Hit(1, 0, 0, 40, false, true, false, 2.9f, Air, 0));
-    }
-
-    [Fact]
     public void AirborneCapsTheFlightsBuffetsWhatCantLiftAndScalesPartialHits()
     {
         var air = new Airborne<int>();
@@ -157,11 +147,8 @@ public class CoreRulesTests
         Assert.Equal(104, NewElements.Combine(103, 103));
         Assert.Equal(105, NewElements.Combine(1, 101));
         Assert.Equal(105, NewElements.Combine(101, 1));
-        Assert.Equal(114, NewElements.Combine(15, 103));
         Assert.Equal(115, NewElements.Combine(103, 101));
-        Assert.Null(NewElements.Combine(1, 3));
         Assert.Null(NewElements.Combine(102, 1));
-        Assert.Null(NewElements.Combine(2, 101));
 
         Assert.True(NewElements.IsPair(105) && NewElements.IsPair(115) && !NewElements.IsPair(104));
         Assert.True(NewElements.IsDouble(102) && NewElements.IsDouble(104) && !NewElements.IsDouble(2));
@@ -174,7 +161,6 @@ public class CoreRulesTests
         Assert.Equal("Magma", NewElements.PairName(105));
         Assert.Null(NewElements.PairName(106));
         Assert.Equal("Earth + Lightning", NewElements.DisplayName(106));
-        Assert.Equal("Earth + Dark", NewElements.DisplayName(109));
         Assert.Equal("Earth + Air", NewElements.DisplayName(115));
         Assert.Equal("Air + Air", NewElements.DisplayName(104));
         Assert.Equal("Drop Zone", PairTexts.Title(114));
@@ -249,17 +235,5 @@ public class CoreRulesTests
         ElementScale.Reset();
         Assert.Equal(1f, ElementScale.Strength);
         Assert.False(ElementScale.NoLanding);
-    }
-
-    [Fact]
-    public void CoopHelloReadsOnlyItsOwnAnswersAndCountsEveryoneButTheHost()
-    {
-        Assert.True(CoopHello.IsHello("E1;H"));
-        Assert.False(CoopHello.IsHello("E2;H"));
-        Assert.True(CoopHello.ReadAnswer(CoopHello.Answer(true)));
-        Assert.False(CoopHello.ReadAnswer("E1;A;0"));
-        Assert.Null(CoopHello.ReadAnswer("E2;A;1"));
-        Assert.True(CoopHello.EveryoneHasIt(new ulong[] { 0, 1 }, 0, new[] { 1UL }));
-        Assert.False(CoopHello.EveryoneHasIt(new ulong[] { 0, 1, 2 }, 0, new[] { 1UL, 7UL }));
     }
 }

@@ -44,11 +44,11 @@ public class EarthTests
     [Fact]
     public void BurstsFillTheLocalShieldWhichTakesHitsFirstThenCrumbles()
     {
-        var output = Host.Run(Crack + "hurt 30\nstatus\nhurt 30\nstatus\nwait 7\nstatus\n");
+        var output = Host.Run(Crack + "hurt 30\nwait 3\nstatus\nwait 4\nstatus\n");
 
         Assert.Contains("player hp 100 shield 40/200 bar shown", output);
         Assert.Contains("player hp 100 shield 10/200 bar shown", output);
-        Assert.Contains("player hp 80 shield 0/200 bar hidden", output);
+        Assert.Contains("player hp 100 shield 0/200 bar hidden", output);
     }
 
     [Fact]

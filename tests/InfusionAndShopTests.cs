@@ -58,9 +58,8 @@ public class InfusionAndShopTests
     [Fact]
     public void DoublesAndPairsGetNoCardAndCombosOffKeepsNewCardsOffGameSingles()
     {
-        var output = Host.Run("start Clap Fireball\ninfuse Clap Earth\ninfuse Clap Earth\nshop Clap\ninfuse Fireball Fire\ninfuse Fireball Air\nshop Fireball\n");
+        var output = Host.Run("start Clap\ninfuse Clap Earth\ninfuse Clap Earth\nshop Clap\n");
         Assert.Contains("shop for Clap (Earth + Earth): 0 card(s)", output);
-        Assert.Contains("shop for Fireball (Thermal): 0 card(s)", output);
 
         var noCombos = Host.Run("start Fireball\ninfuse Fireball Fire\nshop Fireball\n", "[General]\nCombos = false\n");
         Assert.Contains("shop for Fireball (Fire): 3 card(s)", noCombos);

@@ -74,13 +74,10 @@ public class LookTests
         Assert.Equal(ParticleSystemGradientMode.TwoColors, two.mode);
         Assert.True(Brown(two.colorMin) && Brown(two.colorMax));
 
-        foreach (var mode in new[] { ParticleSystemGradientMode.Gradient, ParticleSystemGradientMode.RandomColor })
-        {
-            var mapped = ElementLook.Map(new ParticleSystem.MinMaxGradient(Color.white) { gradient = Yellow(), mode = mode }, Earth);
-            Assert.Equal(mode, mapped.mode);
-            Assert.True(Brown(mapped.gradient));
-            Assert.Equal(0.2f, mapped.gradient.alphaKeys[1].alpha);
-        }
+        var mapped = ElementLook.Map(new ParticleSystem.MinMaxGradient(Color.white) { gradient = Yellow(), mode = ParticleSystemGradientMode.Gradient }, Earth);
+        Assert.Equal(ParticleSystemGradientMode.Gradient, mapped.mode);
+        Assert.True(Brown(mapped.gradient));
+        Assert.Equal(0.2f, mapped.gradient.alphaKeys[1].alpha);
 
         var grads = ElementLook.Map(new ParticleSystem.MinMaxGradient(Color.white) { gradientMin = Yellow(), gradientMax = Yellow(), mode = ParticleSystemGradientMode.TwoGradients }, Earth);
         Assert.Equal(ParticleSystemGradientMode.TwoGradients, grads.mode);

@@ -16,7 +16,8 @@ public sealed class StoneShield
     public void Add(float now, float amount, float cap)
     {
         Cap = Math.Max(0f, cap);
-        Value = Math.Min(Cap, Value + Math.Max(0f, amount));
+        // A shield already above this cap stays where it is.
+        Value = Math.Max(Value, Math.Min(Cap, Value + Math.Max(0f, amount)));
         _lastAdd = now;
         _fading = false;
     }

@@ -5,7 +5,6 @@
 // blank placeholder content: plain colours, small textures, no real art.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using System.Text;
 using TMPro;
 using UnityEngine;
@@ -563,15 +562,12 @@ internal static class Content
         return s;
     }
 
-    // The stand-in's way to take a GameObject tree out of the scenes, as a prefab asset is
-    // (EngineLoop.MarkAsset, which is not public).
-    private static readonly MethodInfo MarkAsset = typeof(EngineLoop).GetMethod("MarkAsset", BindingFlags.Static | BindingFlags.NonPublic);
-
     /// <summary>A prefab's root, out of every scene; its parts are added after, so nothing in it wakes.</summary>
     private static GameObject AssetRoot(string name)
     {
         var go = new GameObject(name);
-        MarkAsset?.Invoke(null, new object[] { go });
+        // The stand-in's way to take a GameObject tree out of the scenes, as a prefab asset is.
+        EngineLoop.MarkAsset(go);
         return go;
     }
 }

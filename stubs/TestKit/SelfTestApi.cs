@@ -1,7 +1,7 @@
 // Stand-in for the optional test-kit plugin (SpellBrigadeTestKit), which can't be had here: its
 // SelfTestApi takes steps from other plugins (AddStep) and runs them in order as coroutines, and
 // the steps report through Mark, Check and Capture. Only the members KitSelfTest invokes by
-// reflection, plus Start/Frame/Running, with which the host's `kit` command runs the steps on its
+// reflection, plus Start/Frame/Busy, with which the host's `kit` command runs the steps on its
 // frames. Every call prints what it did.
 using System;
 using System.Collections;
@@ -158,7 +158,12 @@ public static class SelfTestApi
     {
         var step = _current!;
         if (error != null)
+        {
+            // A step ended by an exception counts as a failed check.
+            _checks++;
+            _failed++;
             Console.WriteLine($"[kit] step {step.Order} {step.Mod}: ended by {error.GetType().Name}: {error.Message}");
+        }
         else
             Console.WriteLine($"[kit] step {step.Order} {step.Mod}: done");
         Running.Clear();
