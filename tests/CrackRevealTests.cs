@@ -5,7 +5,8 @@ using Xunit;
 
 namespace SpellBrigadeElements.Tests;
 
-/// <summary>The forming crack: the tips it finds on the game's crack art and the curve its sheet plays along.</summary>
+/// <summary>The forming crack: the tips it finds on the game's crack art and the curve its sheet plays along; the burst's dust.</summary>
+[Collection("Engine")]
 public class CrackRevealTests
 {
     [Fact]
@@ -53,5 +54,19 @@ public class CrackRevealTests
         // Four arms a quarter turn apart: no two distinct tips closer than the 20 degree rule allows.
         for (int i = 1; i < variant.Tips.Length; i++)
             Assert.True(variant.Tips[i].Angle - variant.Tips[i - 1].Angle >= 20f * MathF.PI / 180f - 1e-4f);
+    }
+
+    [Fact]
+    public void DustDropsSlotsWhoseSpritesWereDestroyedSoLaterBurstsStillShow()
+    {
+        // Thirteen bursts fill the pool to its cap of 220; then their root goes, as with a scene.
+        var old = new GameObject("OldDustRoot");
+        for (int i = 0; i < 13; i++) Dust.Burst(old.transform, Vector3.zero, 2f);
+        UnityEngine.Object.Destroy(old);
+
+        var root = new GameObject("DustRoot");
+        Dust.Burst(root.transform, Vector3.zero, 2f);
+        // Nine puffs and eight pebbles.
+        Assert.Equal(17, root.GetComponentsInChildren<SpriteRenderer>(true).Length);
     }
 }

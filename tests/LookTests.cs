@@ -8,6 +8,7 @@ using Xunit;
 namespace SpellBrigadeElements.Tests;
 
 /// <summary>The game's UI for the new elements and the spell look: through the host, and ElementLook's rules.</summary>
+[Collection("Engine")]
 public class LookTests
 {
     [Fact]

@@ -192,6 +192,8 @@ internal static class Dust
             if (q.Active || q.Puff != puff || q.Go == null) continue;
             return Init(q);
         }
+        // Slots whose object is gone are dropped here, so they don't count toward the cap.
+        Pool.RemoveAll(q => q.Go == null);
         if (Pool.Count >= Cap) return null;
         GameObject go = new(puff ? "EarthDust" : "EarthPebble");
         if (_root != null) go.transform.SetParent(_root, false);

@@ -358,11 +358,11 @@ namespace SpellBrigadeElements.Game
 
         public static void Clear()
         {
-            // Only copies made here are destroyed. A source cached after a failed copy belongs to
-            // the game.
+            // Only copies made here are destroyed, with their textures. A source cached after a
+            // failed copy belongs to the game.
             foreach (var s in Cache.Values)
             {
-                if (s != null && Made.Contains(s.Pointer)) { Object.Destroy(s); }
+                if (s != null && Made.Contains(s.Pointer)) { Object.Destroy(s.texture); Object.Destroy(s); }
             }
             Cache.Clear();
             Made.Clear();

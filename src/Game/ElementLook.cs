@@ -91,35 +91,44 @@ internal static class ElementLook
         // The holder is inactive, so the copy is inactive in the hierarchy and its Awake and
         // OnEnable do not run.
         var copy = UnityEngine.Object.Instantiate(prefab, _holder.transform);
-        copy.name = prefab.name + "_" + p.Name;
-        // Spawned clones of the copy keep this suffix in their name, which is how PaletteOf and
-        // ApplyOnSpawn recognise them.
-        BySuffix["_" + p.Name] = p;
-        var n = Restyle(copy, p);
-        // Earth dice are shaded darker.
-        if (p == EarthPalette && prefab.name.StartsWith("Dice", System.StringComparison.OrdinalIgnoreCase)) Darken(copy, DiceEarthShade);
-
-        foreach (var d in copy.GetComponentsInChildren<Dice>(true))
+        try
         {
-            var em = Map(d.emissionColor, p);
-            // The same shade is applied to emission, and alpha is kept.
-            if (p == EarthPalette) em = new UnityEngine.Color(em.r * DiceEarthShade, em.g * DiceEarthShade, em.b * DiceEarthShade, em.a);
-            d.emissionColor = em;
+            copy.name = prefab.name + "_" + p.Name;
+            // Spawned clones of the copy keep this suffix in their name, which is how PaletteOf and
+            // ApplyOnSpawn recognise them.
+            BySuffix["_" + p.Name] = p;
+            var n = Restyle(copy, p);
+            // Earth dice are shaded darker.
+            if (p == EarthPalette && prefab.name.StartsWith("Dice", System.StringComparison.OrdinalIgnoreCase)) Darken(copy, DiceEarthShade);
 
-            // Referenced prefabs outside the copy get their own element variant.
-            if (d.dangerIndicator != null && !IsInside(d.dangerIndicator, copy)) d.dangerIndicator = Variant(d.dangerIndicator, p);
-            if (d.explosionVfx != null && !IsInside(d.explosionVfx, copy)) d.explosionVfx = Variant(d.explosionVfx, p);
-            if (d.chargeVfx != null && !IsInside(d.chargeVfx, copy)) d.chargeVfx = Variant(d.chargeVfx, p);
-            n.other++;
+            foreach (var d in copy.GetComponentsInChildren<Dice>(true))
+            {
+                var em = Map(d.emissionColor, p);
+                // The same shade is applied to emission, and alpha is kept.
+                if (p == EarthPalette) em = new UnityEngine.Color(em.r * DiceEarthShade, em.g * DiceEarthShade, em.b * DiceEarthShade, em.a);
+                d.emissionColor = em;
+
+                // Referenced prefabs outside the copy get their own element variant.
+                if (d.dangerIndicator != null && !IsInside(d.dangerIndicator, copy)) d.dangerIndicator = Variant(d.dangerIndicator, p);
+                if (d.explosionVfx != null && !IsInside(d.explosionVfx, copy)) d.explosionVfx = Variant(d.explosionVfx, p);
+                if (d.chargeVfx != null && !IsInside(d.chargeVfx, copy)) d.chargeVfx = Variant(d.chargeVfx, p);
+                n.other++;
+            }
+            // This is added only when registration succeeded, because the type has to be known to the
+            // runtime before AddComponent can use it.
+            if (_registered) copy.AddComponent<LookApplier>();
+            Built++;
+            // Only the first 8 builds are logged.
+            if (_logs++ < 8)
+                ModLog.Info($"Spell look: made '{copy.name}' ({n.materials} material(s), {n.particles} particle system(s), {n.vfx} VFX colour(s), {n.other} trail/light/sprite).");
+            return copy;
         }
-        // This is added only when registration succeeded, because the type has to be known to the
-        // runtime before AddComponent can use it.
-        if (_registered) copy.AddComponent<LookApplier>();
-        Built++;
-        // Only the first 8 builds are logged.
-        if (_logs++ < 8)
-            ModLog.Info($"Spell look: made '{copy.name}' ({n.materials} material(s), {n.particles} particle system(s), {n.vfx} VFX colour(s), {n.other} trail/light/sprite).");
-        return copy;
+        catch
+        {
+            // A copy that failed partway is destroyed, so no half-built orphan stays in the holder.
+            UnityEngine.Object.Destroy(copy);
+            throw;
+        }
     }
 
     /// <summary>Darkens every colour of the mesh renderers' materials on the copy by <paramref name="shade"/>.</summary>
@@ -137,6 +146,7 @@ internal static class ElementLook
                 // A fresh material per slot keeps the darkening off the shared materials that
                 // MaterialFor caches for other copies.
                 var mat = new Material(mats[i]) { name = mats[i].name + "_Dark", hideFlags = HideFlags.DontUnloadUnusedAsset };
+                Darkened.Add(mat);
                 foreach (var pid in ColorIds(mat))
                 { var c = mat.GetColor(pid); mat.SetColor(pid, new Color(c.r * shade, c.g * shade, c.b * shade, c.a)); }
                 mats[i] = mat;
@@ -472,14 +482,21 @@ internal static class ElementLook
         return false;
     }
 
-    /// <summary>Clears the per-element cache.</summary>
-    public static void Clear() => Cache.Clear();
+    /// <summary>Clears the per-element cache, destroying its copies and the materials Darken made for them.</summary>
+    public static void Clear()
+    {
+        foreach (var copy in Cache.Values) if (copy != null) UnityEngine.Object.Destroy(copy);
+        foreach (var mat in Darkened) if (mat != null) UnityEngine.Object.Destroy(mat);
+        Cache.Clear();
+        Darkened.Clear();
+    }
 
     private static readonly Palette EarthPalette = new() { Name = "Earth", Map = SpellBrigadeElements.Core.ElementPalette.Earth, IsMapped = SpellBrigadeElements.Core.ElementPalette.IsEarth };
     private static readonly Palette AirPalette = new() { Name = "Air", Map = SpellBrigadeElements.Core.ElementPalette.Air, IsMapped = SpellBrigadeElements.Core.ElementPalette.IsAir };
     private static readonly Dictionary<string, Palette> BySuffix = new();
     private static readonly Dictionary<(nint, string), GameObject?> Cache = new();
     private static readonly Dictionary<(nint, string), Material> Materials = new();
+    private static readonly List<Material> Darkened = new();
     private static readonly Dictionary<string, string[]> VfxGradients = new()
     {
         ["ClapGraph"] = new[] { "ColorOverLifeTime", "RockEmmisionOverLifeTime", "Smoke ColorOverLifeTime", "TeleGraphColor" },
