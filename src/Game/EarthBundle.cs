@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Reflection;
 using BepInEx;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
@@ -61,9 +60,9 @@ internal static class EarthBundle
             {
                 // Matched by a case-insensitive file-name prefix; the full asset path is kept for
                 // LoadAsset.
-                string base_ = Path.GetFileNameWithoutExtension(name).ToLowerInvariant();
-                if (base_.StartsWith("earthcrack")) cracks.Add(name);
-                else if (base_.StartsWith("earthburst")) bursts.Add(name);
+                string fileName = Path.GetFileNameWithoutExtension(name).ToLowerInvariant();
+                if (fileName.StartsWith("earthcrack")) cracks.Add(name);
+                else if (fileName.StartsWith("earthburst")) bursts.Add(name);
             }
             _crackNames = cracks.ToArray();
             _burstNames = bursts.ToArray();
@@ -103,7 +102,7 @@ internal static class EarthBundle
 
     public static void End(GameObject go)
     {
-        if (go != null) global::UnityEngine.Object.Destroy(go);
+        if (go != null) UnityEngine.Object.Destroy(go);
     }
 
     private static GameObject Spawn(GameObject prefab, Vector3 at, float radius, float delay, float speed, float life, bool crack)
@@ -117,14 +116,14 @@ internal static class EarthBundle
     {
         // A random yaw keeps repeated variants from looking identical.
         float yaw = UnityEngine.Random.Range(0f, 360f);
-        GameObject go = global::UnityEngine.Object.Instantiate(prefab, at, Quaternion.Euler(0f, yaw, 0f), parent: _parent);
+        GameObject go = UnityEngine.Object.Instantiate(prefab, at, Quaternion.Euler(0f, yaw, 0f), parent: _parent);
         go.transform.localScale = new Vector3(radius, radius, radius);
         // Speeds within 0.01 of 1 leave the particle systems untouched.
         if (Math.Abs(speed - 1f) > 0.01f)
             foreach (ParticleSystem ps in go.GetComponentsInChildren<ParticleSystem>(true))
                 ps.main.simulationSpeed = speed;
         // Timed destroy, so the effect goes away even if End is never called.
-        global::UnityEngine.Object.Destroy(go, life);
+        UnityEngine.Object.Destroy(go, life);
         if (ModConfig.GameArt.Value)
         {
             if (crack) GameArt.RestyleCrack(go, radius, delay);

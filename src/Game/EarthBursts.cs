@@ -80,7 +80,7 @@ internal static class EarthBursts
             if (added == null) return; // the target is already cracked: one burst per target
             if (pair == 106) FaultCracks(target, pos, damage, player, now);
             // The decal is made only for a crack that was really added.
-            added.Payload.Decal = Visuals.StartCrack(new Vector3(pos.x, pos.y, pos.z), _tuning.BurstRadius, _tuning.CrackDelay);
+            added.Payload.Decal = Visuals.StartCrack(pos, _tuning.BurstRadius, _tuning.CrackDelay);
             if (ModConfig.VerboseLog.Value && _loggedCracks < 5)
             {
                 _loggedCracks++;
@@ -96,7 +96,7 @@ internal static class EarthBursts
         Il2CppSystem.Collections.Generic.List<Enemy> all = Enemy.AllEnemies;
         if (all == null || _tuning.FaultCracks <= 0) return;
         // The struck target already has its own crack, so it is skipped.
-        long skip = ((Il2CppSystem.Object)hit).Pointer.ToInt64();
+        long skip = hit.Pointer.ToInt64();
         // Squared, ground-plane (x, z) distance, so no square root is needed.
         float reach2 = _tuning.FaultRadius * _tuning.FaultRadius;
         var inRange = new List<(float D, HealthContainer C, Vector3 P)>();
@@ -109,7 +109,7 @@ internal static class EarthBursts
             if (d2 > reach2) continue;
             HealthContainer c = e.hitbox == null ? null : e.hitbox.HealthContainer;
             if (c == null || c.CurrentHealth <= 0f) continue;
-            if (((Il2CppSystem.Object)c).Pointer.ToInt64() != skip) inRange.Add((d2, c, p));
+            if (c.Pointer.ToInt64() != skip) inRange.Add((d2, c, p));
         }
         // Nearest first, so the FaultCracks limit goes to the closest enemies.
         inRange.Sort((a, b) => a.D.CompareTo(b.D));
@@ -184,7 +184,7 @@ internal static class EarthBursts
             HealthContainer c = h.HealthContainer;
             if (c == null || c.CurrentHealth <= 0f) continue;
             if (pair == 109 && EarthPairs.IsCorrupted(e)) continue;
-            inRange.Add((d2, h, ((Il2CppSystem.Object)c).Pointer.ToInt64(), e));
+            inRange.Add((d2, h, c.Pointer.ToInt64(), e));
         }
         inRange.Sort((a, b) => a.D.CompareTo(b.D));
         // A limit of zero or less means no cap.
@@ -205,9 +205,9 @@ internal static class EarthBursts
         foreach ((Hitbox hitbox, Enemy enemy) in targets)
         {
             HealthContainer container = hitbox.HealthContainer;
-            if (container != null) Schedule.Shield(((Il2CppSystem.Object)container).Pointer.ToInt64(), now, _tuning);
+            if (container != null) Schedule.Shield(container.Pointer.ToInt64(), now, _tuning);
             // A new damage info for each target, credited to the crack's owner.
-            PlayerSpellDamageInfo dmg = new(crack.Payload.Owner, crack.Payload.Spell, new IPlayerStats(((Il2CppSystem.Object)stats).Pointer));
+            PlayerSpellDamageInfo dmg = new(crack.Payload.Owner, crack.Payload.Spell, new IPlayerStats(stats.Pointer));
             dmg.Damage = burst.Damage;
             dmg.Element = ElementType.Normal;
             dmg.CriticalChance = 0f; // a burst never crits
