@@ -56,8 +56,7 @@ namespace SpellBrigadeElements.Game
             // atlas gets scale (0.125, 0.25) and offset (0.25, 0).
             var staging = RenderTexture.GetTemporary(w, h, 0, RenderTextureFormat.ARGB32, RenderTextureReadWrite.Linear);
             var prevRT = RenderTexture.active;
-            var tex2 = new Texture2D(w, h, TextureFormat.RGBA32, false);
-            Il2CppStructArray<Color32> pixels;
+            var copy = new Texture2D(w, h, TextureFormat.RGBA32, false);
             try
             {
                 // uv rect inside the atlas
@@ -69,7 +68,7 @@ namespace SpellBrigadeElements.Game
                 // active here. The finally block puts the previous one back and releases the
                 // temporary even when the blit throws.
                 RenderTexture.active = staging;
-                tex2.ReadPixels(new Rect(0, 0, w, h), 0, 0);
+                copy.ReadPixels(new Rect(0, 0, w, h), 0, 0);
             }
             finally
             {
@@ -77,7 +76,7 @@ namespace SpellBrigadeElements.Game
                 RenderTexture.ReleaseTemporary(staging);
             }
 
-            pixels = tex2.GetPixels32();
+            var pixels = copy.GetPixels32();
             int count = pixels.Length;
 
             // Dumped before and after tinting so the two can be compared.
@@ -90,19 +89,19 @@ namespace SpellBrigadeElements.Game
                 var (nr, ng, nb) = EarthTint.Apply(p.r, p.g, p.b);
                 pixels[i] = new Color32(nr, ng, nb, p.a);
             }
-            tex2.SetPixels32(pixels);
+            copy.SetPixels32(pixels);
             Dump(src.name + "_earth", w, h, pixels);
-            tex2.wrapMode = TextureWrapMode.Clamp;
-            tex2.filterMode = tex.filterMode;
-            tex2.Apply(false, /*makeNoLongerReadable*/ false);
+            copy.wrapMode = TextureWrapMode.Clamp;
+            copy.filterMode = tex.filterMode;
+            copy.Apply(false, /*makeNoLongerReadable*/ false);
             // HideAndDontSave keeps the copy through scene loads and unused-asset unloads, so it
             // lives until Clear destroys it.
-            tex2.hideFlags = HideFlags.HideAndDontSave;
+            copy.hideFlags = HideFlags.HideAndDontSave;
 
             // Sprite.Create takes the pivot as a fraction of the rect, while src.pivot is in
             // pixels. A pivot of (32, 16) on a 64x32 rect becomes (0.5, 0.5).
             var pivot = new Vector2(src.pivot.x / rect.width, src.pivot.y / rect.height);
-            var sprite = Sprite.Create(tex2, new Rect(0, 0, w, h), pivot, src.pixelsPerUnit, 0, SpriteMeshType.FullRect, src.border);
+            var sprite = Sprite.Create(copy, new Rect(0, 0, w, h), pivot, src.pixelsPerUnit, 0, SpriteMeshType.FullRect, src.border);
             sprite.name = src.name + "_Earth";
             sprite.hideFlags = HideFlags.HideAndDontSave;
             if (ModConfig.VerboseLog.Value) { ModLog.Info($"Made brown Earth copy of sprite '{src.name}' ({w}x{h})."); }
@@ -137,7 +136,7 @@ namespace SpellBrigadeElements.Game
                 var dir = System.IO.Path.Combine(BepInEx.Paths.BepInExRootPath, "SpellBrigadeElements-debug");
                 System.IO.Directory.CreateDirectory(dir);
                 System.IO.File.WriteAllBytes(System.IO.Path.Combine(dir, name + ".png"), PngWriter.Encode(w, h, bytes));
-                ModLog.Info($"Sprite dump '{name}': mean alpha {(float)alpha / (float)count:0}, mean rgb {rgb / (3f * count):0}, opaque {100f * opaque / count:0}%.");
+                ModLog.Info($"Sprite dump '{name}': mean alpha {(float)alpha / count:0}, mean rgb {rgb / (3f * count):0}, opaque {100f * opaque / count:0}%.");
             }
             catch (System.Exception e)
             {
@@ -192,22 +191,22 @@ namespace SpellBrigadeElements.Game
             {
                 foreach (var f in fixes)
                 {
-                    var img = f.Item1;
+                    var img = f.Image;
                     if (img != null)
                     {
-                        img.color = new Color(f.Item2.r, f.Item2.g, f.Item2.b, ((UnityEngine.UI.Graphic)img).color.a);
+                        img.color = new Color(f.Old.r, f.Old.g, f.Old.b, img.color.a);
                     }
                 }
                 Fixed.Remove(vis.Pointer);
             }
             if (!Tinted.TryGetValue(vis.Pointer, out var pair)) { return; }
-            foreach (var i in pair.Item2)
+            foreach (var i in pair.Images)
             {
-                var img = i.Item1;
+                var img = i.Image;
                 if (img == null) { continue; }
                 // The sprite is swapped back only where Paint replaced it.
-                if (i.Item3 != null) { img.sprite = i.Item3; }
-                img.color = new Color(i.Item2.r, i.Item2.g, i.Item2.b, img.color.a);
+                if (i.OldSprite != null) { img.sprite = i.OldSprite; }
+                img.color = new Color(i.Old.r, i.Old.g, i.Old.b, img.color.a);
             }
             // Dropping the entry stops Tick from applying the look again.
             Tinted.Remove(vis.Pointer);
@@ -220,8 +219,8 @@ namespace SpellBrigadeElements.Game
 
         // The recoloured rings of each frame, with their old colour and the rim colour
         // that Tick keeps them at.
-        private static readonly System.Collections.Generic.Dictionary<nint, System.Collections.Generic.List<(UnityEngine.UI.Image, Color, Color)>> Fixed
-            = new System.Collections.Generic.Dictionary<nint, System.Collections.Generic.List<(UnityEngine.UI.Image, Color, Color)>>();
+        private static readonly System.Collections.Generic.Dictionary<nint, System.Collections.Generic.List<(UnityEngine.UI.Image Image, Color Old, Color Rim)>> Fixed
+            = new System.Collections.Generic.Dictionary<nint, System.Collections.Generic.List<(UnityEngine.UI.Image Image, Color Old, Color Rim)>>();
 
         public static void Paint(SpellFrameVisualizer vis)
         {
@@ -229,17 +228,17 @@ namespace SpellBrigadeElements.Game
         }
 
         private static readonly System.Collections.Generic.Dictionary<nint,
-            (Color, System.Collections.Generic.List<(UnityEngine.UI.Image, Color, Sprite)>)> Tinted
+            (Color Tint, System.Collections.Generic.List<(UnityEngine.UI.Image Image, Color Old, Sprite OldSprite)> Images)> Tinted
             = new System.Collections.Generic.Dictionary<nint,
-                (Color, System.Collections.Generic.List<(UnityEngine.UI.Image, Color, Sprite)>)>();
+                (Color Tint, System.Collections.Generic.List<(UnityEngine.UI.Image Image, Color Old, Sprite OldSprite)> Images)>();
 
         public static void Paint(SpellFrameVisualizer vis, Color tint, string[] keywords, string label, Color rim)
         {
             var frame = vis.GetCurrent();
             if (frame == null) { return; }
 
-            var changed = new System.Collections.Generic.List<(UnityEngine.UI.Image, Color, Sprite)>();
-            var fixes = new System.Collections.Generic.List<(UnityEngine.UI.Image, Color, Color)>();
+            var changed = new System.Collections.Generic.List<(UnityEngine.UI.Image Image, Color Old, Sprite OldSprite)>();
+            var fixes = new System.Collections.Generic.List<(UnityEngine.UI.Image Image, Color Old, Color Rim)>();
             int swapped = 0;
 
             // Inactive children are included, so images hidden at the moment are painted too.
@@ -280,22 +279,21 @@ namespace SpellBrigadeElements.Game
                 bool panel = n.StartsWith("ui_spell_slot_" + keyword, System.StringComparison.OrdinalIgnoreCase);
                 if (panel && label == "Earth") { continue; }
 
-                var old2 = img.color;
+                var oldColour = img.color;
 
-                var tintColour = tint;
                 Sprite spare = panel ? Plain("ui_spell_slot_default") : Neutral(n, keyword);
                 if (panel && spare == null) { continue; } // no default panel art: leave it
 
-                var prevSprite = (Sprite)null;
+                Sprite prevSprite = null;
                 // prevSprite stays null when the sprite is kept, which tells Restore not to swap
                 // back.
                 if (spare != null) { prevSprite = img.sprite; img.sprite = spare; swapped++; }
 
-                changed.Add((img, old2, prevSprite));
+                changed.Add((img, oldColour, prevSprite));
 
                 // The tint multiplies the current colour, so white under the Earth tint becomes
                 // (0.72, 0.5, 0.32).
-                img.color = new Color(old2.r * tintColour.r, old2.g * tintColour.g, old2.b * tintColour.b, old2.a);
+                img.color = new Color(oldColour.r * tint.r, oldColour.g * tint.g, oldColour.b * tint.b, oldColour.a);
             }
 
             if (changed.Count > 0) { Tinted[vis.Pointer] = (tint, changed); }
@@ -315,29 +313,29 @@ namespace SpellBrigadeElements.Game
             {
                 foreach (var f in list)
                 {
-                    var img = f.Item1;
+                    var img = f.Image;
                     if (img == null) { continue; }
                     var c = img.color;
                     // The colour is only written when a channel is more than 0.01 off, so a colour
                     // already in place is left alone.
-                    if (System.Math.Abs(c.r - f.Item3.r) > 0.01f || System.Math.Abs(c.g - f.Item3.g) > 0.01f || System.Math.Abs(c.b - f.Item3.b) > 0.01f)
+                    if (System.Math.Abs(c.r - f.Rim.r) > 0.01f || System.Math.Abs(c.g - f.Rim.g) > 0.01f || System.Math.Abs(c.b - f.Rim.b) > 0.01f)
                     {
-                        img.color = new Color(f.Item3.r, f.Item3.g, f.Item3.b, c.a);
+                        img.color = new Color(f.Rim.r, f.Rim.g, f.Rim.b, c.a);
                     }
                 }
             }
             if (Tinted.Count == 0) { return; }
             foreach (var pair in Tinted.Values)
             {
-                var tint = pair.Item1;
-                foreach (var ch in pair.Item2)
+                var tint = pair.Tint;
+                foreach (var ch in pair.Images)
                 {
-                    var img = ch.Item1;
+                    var img = ch.Image;
                     if (img == null) { continue; }
                     var c = img.color;
                     // This is built from the colour Paint saved, not the current one, so ticking
                     // every frame never multiplies the tint twice. The current alpha is kept.
-                    var want = new Color(ch.Item2.r * tint.r, ch.Item2.g * tint.g, ch.Item2.b * tint.b, c.a);
+                    var want = new Color(ch.Old.r * tint.r, ch.Old.g * tint.g, ch.Old.b * tint.b, c.a);
                     if (System.Math.Abs(c.r - want.r) > 0.01f || System.Math.Abs(c.g - want.g) > 0.01f || System.Math.Abs(c.b - want.b) > 0.01f)
                     {
                         img.color = want;
