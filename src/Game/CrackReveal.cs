@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using UnityEngine;
-using SpellBrigadeElements.Core;
 
 namespace SpellBrigadeElements.Game;
 
@@ -21,7 +20,7 @@ internal static class CrackReveal
         public Tip[] Tips = System.Array.Empty<Tip>();
     }
 
-    /// <summary>Sheet layout; the source alpha is read at Src.</summary>
+    /// <summary>Cells per side of the sheet.</summary>
     public const int Tiles = 4;
     /// <summary>
     /// 16 frames fill the 4×4 grid. Frames 0–11 spread the crack and frames 12–15 fade the ochre
@@ -68,9 +67,9 @@ internal static class CrackReveal
             float turn = (float)(Rnd.NextDouble() * System.Math.PI * 2);
             bool mirror = v % 2 == 1;              // every other variant is mirrored
             var variant = Transform(alpha, turn, mirror);
-            var pix = new Color32[Cell * 4 * Cell * 4];
+            var pix = new Color32[Cell * Tiles * Cell * Tiles];
             for (int f = 0; f < Frames; f++) DrawFrame(variant, pix, f, grit);
-            var sheet = new Texture2D(Cell * 4, Cell * 4, TextureFormat.RGBA32, true);
+            var sheet = new Texture2D(Cell * Tiles, Cell * Tiles, TextureFormat.RGBA32, true);
             sheet.SetPixels32(pix);                // copies — pix can go
             sheet.wrapMode = TextureWrapMode.Clamp;
             sheet.filterMode = FilterMode.Bilinear;
@@ -176,16 +175,16 @@ internal static class CrackReveal
         var rt = RenderTexture.GetTemporary(size, size, 0,
                      RenderTextureFormat.ARGB32, RenderTextureReadWrite.sRGB);
         var prev = RenderTexture.active;
-        var t2 = new Texture2D(size, size, TextureFormat.RGBA32, false);
+        var readBack = new Texture2D(size, size, TextureFormat.RGBA32, false);
         try
         {
             Graphics.Blit(src, rt);
             RenderTexture.active = rt;
-            t2.ReadPixels(new Rect(0, 0, size, size), 0, 0);
+            readBack.ReadPixels(new Rect(0, 0, size, size), 0, 0);
         }
         finally { RenderTexture.active = prev; RenderTexture.ReleaseTemporary(rt); }
-        var px = t2.GetPixels32();
-        UnityEngine.Object.Destroy(t2);
+        var px = readBack.GetPixels32();
+        UnityEngine.Object.Destroy(readBack);
         var a = new byte[size * size];
         for (int i = 0; i < a.Length; i++) a[i] = px[i].a;
         return a;
@@ -211,8 +210,8 @@ internal static class CrackReveal
     {
         // Texture rows run bottom-up, so frame 0 is the top-left cell. Frame 5 sits at ox = 256,
         // oy = 512.
-        int ox = (f % 4) * Cell, oy = (3 - f / 4) * Cell;
-        const int W = Cell * 4;
+        int ox = (f % Tiles) * Cell, oy = (Tiles - 1 - f / Tiles) * Cell;
+        const int W = Cell * Tiles;
         // Frame 0 gives spread ≈ 0.174 × 1.15 ≈ 0.20. Frame 11 gives the full 1.15.
         float spread = Ease((f + 1) / (float)RevealFrames) * 1.15f;  // the full wobble fits by RevealFrames
         // Zero through frame 11, then 1/3 and 2/3, with the band gone from frame 14 on.
@@ -231,12 +230,12 @@ internal static class CrackReveal
             // the neighbouring pixel counts too, so the line reads outlined
             int xr = System.Math.Min(Cell - 1, x + 1), yr = System.Math.Max(0, y - 1);
             float rimAt = (alpha[yr * Cell + xr] / 255f) * frac * 0.75f;
-            float ra = Rim.r, ga = Rim.g, ba = Rim.b, aa = rimAt;
-            float ma = Mathf.Lerp(Dark.r, Ochre.r, rim), na = Mathf.Lerp(Dark.g, Ochre.g, rim), oa = Mathf.Lerp(Dark.b, Ochre.b, rim);
-            ra = ra * (1 - paint) + ma * paint; ga = ga * (1 - paint) + na * paint; ba = ba * (1 - paint) + oa * paint;
-            aa = Mathf.Max(aa, paint);
+            float outR = Rim.r, outG = Rim.g, outB = Rim.b, outA = rimAt;
+            float inkR = Mathf.Lerp(Dark.r, Ochre.r, rim), inkG = Mathf.Lerp(Dark.g, Ochre.g, rim), inkB = Mathf.Lerp(Dark.b, Ochre.b, rim);
+            outR = outR * (1 - paint) + inkR * paint; outG = outG * (1 - paint) + inkG * paint; outB = outB * (1 - paint) + inkB * paint;
+            outA = Mathf.Max(outA, paint);
             sheet[(oy + y) * W + ox + x] =
-                new Color32((byte)ra, (byte)ga, (byte)ba, (byte)(aa * 255f));
+                new Color32((byte)outR, (byte)outG, (byte)outB, (byte)(outA * 255f));
         }
     }
 

@@ -15,10 +15,10 @@ internal static class Dust
     /// One pooled sprite. Puff picks dust or pebble, and a slot is only ever reused for the same
     /// kind.
     /// </summary>
-    private sealed class P
+    private sealed class Particle
     {
         public GameObject Go;
-        public SpriteRenderer R;
+        public SpriteRenderer Renderer;
         public bool Puff, Active;
         public Vector3 Pos, Vel;
         public float Born, Life, Size0, Size1, Alpha, Spin, Angle;
@@ -33,7 +33,7 @@ internal static class Dust
     private const int Cap = 220;
     private const float Gravity = 18f;
     private static readonly Color Sand = new(0.80f, 0.68f, 0.48f, 1f), Pebble = new(0.36f, 0.23f, 0.11f, 1f), PebbleLight = new(0.62f, 0.44f, 0.22f, 1f);
-    private static readonly List<P> Pool = new();
+    private static readonly List<Particle> Pool = new();
     private static readonly System.Random Rnd = new();
     private static Transform _root;
     private static Sprite _puff, _pebble;
@@ -58,14 +58,14 @@ internal static class Dust
                 // to 2.69 rad.
                 float a = (float)(i / 9.0 * Math.PI * 2.0 + Rnd.NextDouble() * 0.6);
                 Vector3 dir = new(Mathf.Cos(a), 0f, Mathf.Sin(a));
-                P p = Take(true);
+                Particle p = Take(true);
                 if (p == null) break;
-                p.Pos = at + dir * radius * R(0.15f, 0.35f) + Vector3.up * 0.15f;
-                p.Vel = dir * radius * R(1.6f, 2.4f) + Vector3.up * R(0.6f, 1.3f);
-                p.Life = R(0.55f, 0.85f);
+                p.Pos = at + dir * radius * Between(0.15f, 0.35f) + Vector3.up * 0.15f;
+                p.Vel = dir * radius * Between(1.6f, 2.4f) + Vector3.up * Between(0.6f, 1.3f);
+                p.Life = Between(0.55f, 0.85f);
                 p.Size0 = radius * 0.25f;
-                p.Size1 = radius * R(0.55f, 0.8f);
-                p.Alpha = R(0.45f, 0.65f);
+                p.Size1 = radius * Between(0.55f, 0.8f);
+                p.Alpha = Between(0.45f, 0.65f);
                 p.Color = Sand;
             }
             // The pebbles: thrown out and up in random directions; a third light, the rest dark.
@@ -73,16 +73,16 @@ internal static class Dust
             {
                 float a = (float)(Rnd.NextDouble() * Math.PI * 2.0);
                 Vector3 dir = new(Mathf.Cos(a), 0f, Mathf.Sin(a));
-                P p = Take(false);
+                Particle p = Take(false);
                 if (p == null) break;
                 p.Pos = at + dir * radius * 0.15f + Vector3.up * 0.2f;
-                p.Vel = dir * radius * R(1.2f, 2.6f) + Vector3.up * R(4f, 7f);
+                p.Vel = dir * radius * Between(1.2f, 2.6f) + Vector3.up * Between(4f, 7f);
                 p.Life = 1.2f;
                 // Pebbles only grow for radii above 2.5: radius 5 gives sizes of 0.2 to 0.4.
-                p.Size0 = p.Size1 = R(0.10f, 0.20f) * Mathf.Max(1f, radius / 2.5f);
+                p.Size0 = p.Size1 = Between(0.10f, 0.20f) * Mathf.Max(1f, radius / 2.5f);
                 p.Alpha = 1f;
                 p.Color = Rnd.Next(3) == 0 ? PebbleLight : Pebble;
-                p.Spin = R(-720f, 720f);
+                p.Spin = Between(-720f, 720f);
                 p.Bounced = false;
                 // Pebbles land back at the burst's own height, whatever the ground around it.
                 p.Ground = at.y;
@@ -98,7 +98,7 @@ internal static class Dust
         Camera cam = Camera.main;
         // With no main camera, a fixed tilted view keeps the sprites drawn.
         Quaternion face = cam != null ? cam.transform.rotation : Quaternion.Euler(60f, 0f, 0f);
-        foreach (P p in Pool)
+        foreach (Particle p in Pool)
         {
             if (!p.Active) continue;
             if (p.Go == null) { p.Active = false; continue; } // destroyed with the scene
@@ -152,25 +152,25 @@ internal static class Dust
     /// </summary>
     public static void Clear()
     {
-        foreach (P p in Pool) Release(p);
+        foreach (Particle p in Pool) Release(p);
     }
 
-    private static void Set(P p, float size, Color c, Quaternion rot)
+    private static void Set(Particle p, float size, Color c, Quaternion rot)
     {
         Transform tr = p.Go.transform;
         tr.position = p.Pos;
         tr.rotation = rot;
         tr.localScale = new Vector3(size, size, size);
-        p.R.color = c;
+        p.Renderer.color = c;
     }
 
-    private static void Release(P p)
+    private static void Release(Particle p)
     {
         p.Active = false;
         if (p.Go != null) p.Go.SetActive(false);
     }
 
-    private static P Take(bool puff)
+    private static Particle Take(bool puff)
     {
         // Both textures are built once, lazily, on the first Take.
         if (_puff is null) _puff = Build("Puff", 64, (x, y) =>
@@ -186,7 +186,7 @@ internal static class Dust
             float a = Mathf.Atan2(y, x), lump = 0.7f + 0.2f * Mathf.Sin(a * 3f + 0.5f);
             return Mathf.Sqrt(x * x + y * y) < lump ? 1f : 0f;
         });
-        foreach (P q in Pool)
+        foreach (Particle q in Pool)
         {
             // Reuses an idle slot of the same kind; slots whose object is gone are skipped.
             if (q.Active || q.Puff != puff || q.Go == null) continue;
@@ -203,21 +203,21 @@ internal static class Dust
         r.receiveShadows = false;
         // Pebbles sort above dust.
         r.sortingOrder = puff ? 4 : 5;
-        P p = new() { Go = go, R = r, Puff = puff };
+        Particle p = new() { Go = go, Renderer = r, Puff = puff };
         Pool.Add(p);
         return Init(p);
     }
 
-    private static P Init(P p)
+    private static Particle Init(Particle p)
     {
         p.Active = true;
         p.Born = Time.time;
-        p.Angle = R(0f, 360f);
+        p.Angle = Between(0f, 360f);
         p.Go.SetActive(true);
         return p;
     }
 
-    private static float R(float a, float b) => a + (float)Rnd.NextDouble() * (b - a);
+    private static float Between(float a, float b) => a + (float)Rnd.NextDouble() * (b - a);
 
     private static Sprite Build(string name, int size, Func<float, float, float> alpha)
     {

@@ -74,10 +74,10 @@ internal static class EarthSpikes
 
             // It heaves out along the fracture (tilted away from centre, down the crack's
             // own line, not a vertical hatch).
-            float out01 = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
+            float yaw = Mathf.Atan2(dir.x, dir.z) * Mathf.Rad2Deg;
             // Atan2(x, z) is the yaw that faces dir. The pitch then leans the spike along dir, and
             // the last spin is about its own axis.
-            go.transform.rotation = Quaternion.Euler(0f, out01, 0f)
+            go.transform.rotation = Quaternion.Euler(0f, yaw, 0f)
                 * Quaternion.Euler(UnityEngine.Random.Range(12f, 26f), 0f, 0f)
                 * Quaternion.Euler(0f, UnityEngine.Random.Range(0f, 360f), 0f);
 
