@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
-using Il2CppInterop.Runtime.InteropTypes;
 using SpellBrigadeElements.Core;
 using UnityEngine;
 using UnityEngine.UI;
@@ -84,7 +83,7 @@ internal static partial class Stoneskin
     }
 
     // The brown bar is in the scene and active.
-    public static bool BarShowing => _bar != null && !((Il2CppObjectBase)_bar).WasCollected && _bar.activeInHierarchy;
+    public static bool BarShowing => _bar != null && !_bar.WasCollected && _bar.activeInHierarchy;
 
     private static void Show(bool on)
     {
@@ -98,8 +97,8 @@ internal static partial class Stoneskin
     private static bool Ensure()
     {
         // Collected wrappers are cleared first, so the null checks below see them as gone.
-        if (_display != null && ((Il2CppObjectBase)_display).WasCollected) _display = null;
-        if (_bar != null && ((Il2CppObjectBase)_bar).WasCollected) _bar = null;
+        if (_display != null && _display.WasCollected) _display = null;
+        if (_bar != null && _bar.WasCollected) _bar = null;
         if (_display == null)
         {
             _bar = null;   // its transform went with the object it was parented to
@@ -120,8 +119,8 @@ internal static partial class Stoneskin
 
     private static void Build(Slider src)
     {
-        var fatherObject = ((Component)src).gameObject;
-        var rt = fatherObject.GetComponent<RectTransform>();
+        var original = src.gameObject;
+        var rt = original.GetComponent<RectTransform>();
         // The health bar is described in the log once per session.
         if (!_described) { _described = true; Describe(src, rt); }
 
@@ -129,10 +128,10 @@ internal static partial class Stoneskin
         // goes live beside the original.
         var holder = new GameObject("Elements_StoneskinHolder");
         holder.SetActive(false);
-        holder.transform.SetParent(fatherObject.transform.parent, false);
+        holder.transform.SetParent(original.transform.parent, false);
         // The copy sits in the same parent space as the original because the holder has the same
         // parent.
-        var copy = UnityEngine.Object.Instantiate(fatherObject, holder.transform, false);
+        var copy = UnityEngine.Object.Instantiate(original, holder.transform, false);
         copy.name = "Elements_StoneskinBar";
 
         // Only drawing, selection and layout components are kept; the game's own scripts go.
@@ -147,25 +146,25 @@ internal static partial class Stoneskin
             UnityEngine.Object.DestroyImmediate(b);
         }
         foreach (var t in copy.GetComponentsInChildren<Transform>(true))
-            if (t != null && t.name.StartsWith("FrenzyMarker")) ((Component)t).gameObject.SetActive(false);     // the perk's marker
+            if (t != null && t.name.StartsWith("FrenzyMarker")) t.gameObject.SetActive(false);     // the perk's marker
 
         // Back beside the health bar, right after it, outside the layout.
-        copy.transform.SetParent(fatherObject.transform.parent, false);
-        copy.transform.SetSiblingIndex(fatherObject.transform.GetSiblingIndex() + 1);
+        copy.transform.SetParent(original.transform.parent, false);
+        copy.transform.SetSiblingIndex(original.transform.GetSiblingIndex() + 1);
         // The copy has already been moved out, so only the empty holder goes.
         UnityEngine.Object.Destroy(holder);
         var le = copy.GetComponent<LayoutElement>() ?? copy.AddComponent<LayoutElement>();
         // Without this, a layout group on the parent would move the copy.
         le.ignoreLayout = true;
-        var my_rt = copy.GetComponent<RectTransform>();
-        // This value is the new bar's width, not a space: 300 × 0.4 = 120.
-        float gap = rt.rect.width * WidthShare;
+        var copyRt = copy.GetComponent<RectTransform>();
+        // The new bar's width: 300 × 0.4 = 120.
+        float width = rt.rect.width * WidthShare;
         // Changed by the width difference, so stretched anchors work too: 300 → 120 takes 180 off
         // sizeDelta.x.
-        my_rt.sizeDelta = new Vector2(rt.sizeDelta.x + (gap - rt.rect.width), rt.sizeDelta.y);
+        copyRt.sizeDelta = new Vector2(rt.sizeDelta.x + (width - rt.rect.width), rt.sizeDelta.y);
         // Past the original's right edge, plus Gap, plus the pivot's share of the new width: pivot
         // 0.5, widths 300/120 give 150 + 12 + 60 = 222.
-        my_rt.anchoredPosition = rt.anchoredPosition + new Vector2((rt.rect.width * (1 - rt.pivot.x)) + Gap + (gap * rt.pivot.x), 0);
+        copyRt.anchoredPosition = rt.anchoredPosition + new Vector2((rt.rect.width * (1 - rt.pivot.x)) + Gap + (width * rt.pivot.x), 0);
 
         var slider = copy.GetComponent<Slider>();
         slider.interactable = false;
@@ -184,11 +183,11 @@ internal static partial class Stoneskin
         // One label is kept; any others are hidden.
         _text = null;
         foreach (var tmp in copy.GetComponentsInChildren<TMPro.TMP_Text>(true))
-            if (_text == null) _text = tmp; else ((Component)tmp).gameObject.SetActive(false);
+            if (_text == null) _text = tmp; else tmp.gameObject.SetActive(false);
 
         _bar = copy;
         _slider = slider;
-        ModLog.Info(FormattableString.Invariant($"Stoneskin bar: copied '{fatherObject.name}' ({rt.rect.width:0}x{rt.rect.height:0}) as a {gap:0} wide bar at {my_rt.anchoredPosition}, text {(_text != null ? "yes" : "no")}."));
+        ModLog.Info(FormattableString.Invariant($"Stoneskin bar: copied '{original.name}' ({rt.rect.width:0}x{rt.rect.height:0}) as a {width:0} wide bar at {copyRt.anchoredPosition}, text {(_text != null ? "yes" : "no")}."));
     }
 
     // A brown copy of the fill sprite: its brightness kept, coloured brown. The texture is read
@@ -202,7 +201,7 @@ internal static partial class Stoneskin
             if (sprite == null || sprite.texture == null) return null;
             var texture = sprite.texture;
             Rect tr = sprite.textureRect;
-            var key = new IntPtr(((Il2CppObjectBase)sprite).Pointer.ToInt64());
+            var key = sprite.Pointer;
             if (!BrownTextures.TryGetValue(key, out var copy))
             {
                 int x = Mathf.FloorToInt(tr.x), y = Mathf.FloorToInt(tr.y);
@@ -221,14 +220,14 @@ internal static partial class Stoneskin
                 RenderTexture.ReleaseTemporary(target);
 
                 var pixels = copy.GetPixels32();
-                for (int i = pixels.Length, j = 0; j < i; j++)
+                for (int i = 0; i < pixels.Length; i++)
                 {
-                    var p = pixels[j];
+                    var p = pixels[i];
                     // Weighted brightness over 0.55: a grey of 140 gives about 1.0, which is
                     // exactly the brown, about (175,122,61); white is capped at 1.6. Alpha is
                     // kept.
                     var level = Mathf.Clamp(((0.299f * p.r) + (0.587f * p.g) + (0.114f * p.b)) / 255f / 0.55f, 0f, 1.6f);
-                    pixels[j] = new Color32((byte)Mathf.Clamp(Brown.r * level * 255f, 0f, 255f), (byte)Mathf.Clamp(Brown.g * level * 255f, 0f, 255f), (byte)Mathf.Clamp(Brown.b * level * 255f, 0f, 255f), p.a);
+                    pixels[i] = new Color32((byte)Mathf.Clamp(Brown.r * level * 255f, 0f, 255f), (byte)Mathf.Clamp(Brown.g * level * 255f, 0f, 255f), (byte)Mathf.Clamp(Brown.b * level * 255f, 0f, 255f), p.a);
                 }
                 copy.SetPixels32(pixels);
                 copy.Apply(false, false);
