@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx;
 using SpellBrigadeElements.Core;
 using UnityEngine;
 
@@ -86,12 +85,12 @@ namespace SpellBrigadeElements.Game
                 // A re-hit on an enemy already in the air passes no payload, so the flight keeps
                 // its first Info and its BaseLocal is never overwritten with a raised position.
                 Info payload = null;
-                bool burning = false;
+                bool canLift = false;
                 if (!Air.IsAirborne(key))
                 {
                     var enemy = target.GetComponent<Enemy>() ?? target.GetComponentInParent<Enemy>();
                     var freeze = enemy == null ? null : enemy.GetComponentInChildren<FreezeStateHandler>();
-                    burning = enemy != null && freeze != null && !freeze.IsImmune && !freeze.alwaysImmune;
+                    canLift = enemy != null && freeze != null && !freeze.IsImmune && !freeze.alwaysImmune;
                     payload = new Info
                     {
                         Owner = pspell.OwnerClientId,
@@ -104,11 +103,11 @@ namespace SpellBrigadeElements.Game
                 }
                 else
                 {
-                    burning = true;
+                    canLift = true;
 
                     // Lightning Rod twist: a Lightning Rod hit on a raised enemy lines up a
                     // second bolt, once per flight and only at full strength.
-                    SpellBrigadeElements.Core.Airborne<Info>.State raised;
+                    Airborne<Info>.State raised;
                     // RodUsed lives on the flight's payload, so a new lift gets a fresh Info and
                     // can queue another bolt.
                     if ((int)info.Element == 111 /* Lightning Rod */ && Air.TryGet(key, out raised)
@@ -122,7 +121,7 @@ namespace SpellBrigadeElements.Game
                 Vector3 pos = target.transform.position;
                 LiftResult result = Air.Hit(
                     key, pos.x, pos.z, damage, isDouble,
-                    canLift: burning, elite: false, now, _tuning, payload,
+                    canLift: canLift, elite: false, now, _tuning, payload,
                     scale: ElementScale.Strength, ElementScale.NoLanding);
 
                 // The freeze stack is added only for a new flight with a payload, and Release
@@ -135,7 +134,7 @@ namespace SpellBrigadeElements.Game
                         payload.BaseLocal = payload.Visuals.localPosition;
                     }
                     // A Pair cast lifts on the same hit, so the twist sees this flight.
-                    SpellBrigadeElements.Core.Airborne<Info>.State raised;
+                    Airborne<Info>.State raised;
                     // The value returned here becomes payload.Twist, which later picks the landing
                     // element and the Acid Rain puddle.
                     if (NewElements.IsPair(payload.Pair) && ElementScale.Strength >= 1f
@@ -149,7 +148,7 @@ namespace SpellBrigadeElements.Game
                 if (ModConfig.VerboseLog.Value && result != LiftResult.Ignored && _logged < 8)
                 {
                     _logged++;
-                    string who = payload?.Enemy != null ? payload.Enemy.EnemyType.ToString() : ((UnityEngine.Object)target.gameObject).name;
+                    string who = payload?.Enemy != null ? payload.Enemy.EnemyType.ToString() : target.gameObject.name;
                     ModLog.Info(FormattableString.Invariant(
                         $"Air: {result} '{who}' from a {damage:0.#} hit ({(isDouble ? "Air + Air" : "Air")}, {pspell.Spell}); {Air.Count} in the air."));
                 }
@@ -177,7 +176,7 @@ namespace SpellBrigadeElements.Game
                 return;
             }
 
-            foreach (SpellBrigadeElements.Core.Airborne<Info>.Landing due in Air.Due(now, _tuning))
+            foreach (Airborne<Info>.Landing due in Air.Due(now, _tuning))
             {
                 // Each landing has its own try, so one failure does not stop the other due
                 // landings.
@@ -292,9 +291,9 @@ namespace SpellBrigadeElements.Game
             }
         }
 
-        private static void Land(SpellBrigadeElements.Core.Airborne<Info>.Landing landing)
+        private static void Land(Airborne<Info>.Landing landing)
         {
-            SpellBrigadeElements.Core.Airborne<Info>.State state = landing.State;
+            Airborne<Info>.State state = landing.State;
             // Release runs first, so the stack and offset are given back even when the landing
             // then deals no damage.
             Release(state.Payload);
@@ -423,7 +422,7 @@ namespace SpellBrigadeElements.Game
             public bool RodUsed;
         }
 
-        private static readonly SpellBrigadeElements.Core.Airborne<Info> Air = new SpellBrigadeElements.Core.Airborne<Info>();
+        private static readonly Airborne<Info> Air = new Airborne<Info>();
         private static readonly Il2CppSystem.Object FreezeSource = new Il2CppSystem.Object();
         private static AirTuning _tuning = new AirTuning();
         private static float _nextTuning;

@@ -95,14 +95,14 @@ namespace SpellBrigadeElements.Game
             if (!twist)
             {
                 // Without a twist, and for Drop Zone even with one, the landing uses element 0.
-                return (ElementType)0;
+                return ElementType.Normal;
             }
             return pair switch
             {
-                110 => (ElementType)1, // Thermal: Fire
-                112 => (ElementType)6, // Acid Rain: Corruption
-                113 => (ElementType)10, // Hailstone: Ice
-                _ => (ElementType)0,
+                110 => ElementType.Fire, // Thermal
+                112 => ElementType.Acid, // Acid Rain
+                113 => ElementType.Ice, // Hailstone
+                _ => ElementType.Normal,
             };
         }
 
@@ -180,7 +180,7 @@ namespace SpellBrigadeElements.Game
                     // Crits off, like our other hits.
                     var dmg = new PlayerSpellDamageInfo(s.Owner, s.Spell, new IPlayerStats(stats.Pointer));
                     dmg.Damage = s.Damage;
-                    dmg.Element = (ElementType)3;
+                    dmg.Element = ElementType.Lightning;
                     dmg.CriticalChance = 0f;
                     lightning.SpawnLightningDoubleStrike(s.Damage, dmg);
                     Log(FormattableString.Invariant($"Lightning Rod: double strike for {s.Damage:0.#} on an airborne enemy."));

@@ -92,7 +92,7 @@ internal static class AirSwirl
                 float scale = f.Big ? 1.35f : 1f;   // wreckage wind sweeps wider
                 for (int i = 0; i < Rings; i++)
                 {
-                    var r = f.R[i];
+                    var r = f.RingRenderers[i];
                     var t = r.transform;
                     // With 8 rings, u = i / 7.
                     float u = i / (Rings - 1f);     // 0 bottom … 1 top of the column
@@ -181,7 +181,7 @@ internal static class AirSwirl
                     r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                     r.receiveShadows = false;
                     r.sortingOrder = 6;
-                    slot.R[i] = r;
+                    slot.RingRenderers[i] = r;
                 }
             }
             Pool.Add(slot);
@@ -279,6 +279,6 @@ internal static class AirSwirl
         public float Born, LastSeen, Height, Spin;
         public Vector3 Ground;
         public bool Big;
-        public readonly SpriteRenderer[] R = new SpriteRenderer[Rings];
+        public readonly SpriteRenderer[] RingRenderers = new SpriteRenderer[Rings];
     }
 }
