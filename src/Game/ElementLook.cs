@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using HarmonyLib;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
 using SpellBrigadeElements.Core;
@@ -105,7 +104,7 @@ internal static class ElementLook
             {
                 var em = Map(d.emissionColor, p);
                 // The same shade is applied to emission, and alpha is kept.
-                if (p == EarthPalette) em = new UnityEngine.Color(em.r * DiceEarthShade, em.g * DiceEarthShade, em.b * DiceEarthShade, em.a);
+                if (p == EarthPalette) em = new Color(em.r * DiceEarthShade, em.g * DiceEarthShade, em.b * DiceEarthShade, em.a);
                 d.emissionColor = em;
 
                 // Referenced prefabs outside the copy get their own element variant.
@@ -236,7 +235,7 @@ internal static class ElementLook
 
         // Unity lights and Visual Effect Graph instances.
         foreach (var l in root.GetComponentsInChildren<Light>(true)) { l.color = Map(l.color, p); c.other += 1; }
-        foreach (var v in root.GetComponentsInChildren<UnityEngine.VFX.VisualEffect>(true))
+        foreach (var v in root.GetComponentsInChildren<VisualEffect>(true))
             c.vfx += RestyleVfx(v, p);
         return c;
     }
@@ -245,7 +244,7 @@ internal static class ElementLook
     /// True when the mod's maps know this visual's colours: either its graph asset name has known
     /// gradients, or it exposes one of the known colour vector properties.
     /// </summary>
-    public static bool KnowsVfx(UnityEngine.VFX.VisualEffect v)
+    public static bool KnowsVfx(VisualEffect v)
     {
         var asset = v.visualEffectAsset;
         if (asset != null && VfxGradients.ContainsKey(asset.name)) return true;
@@ -256,13 +255,13 @@ internal static class ElementLook
     }
 
     /// <summary>Describes a shader's properties for the diagnosis report, so an unmapped material names its property layout.</summary>
-    private static string PropertyList(UnityEngine.Shader? shader)
+    private static string PropertyList(Shader? shader)
     {
         if (shader == null) return "no shader";
         try
         {
             int count = shader.GetPropertyCount();
-            var parts = new System.Collections.Generic.List<string>();
+            var parts = new List<string>();
             // At most 16 properties are listed to keep each report line short.
             for (int i = 0; i < count && i < 16; i++) parts.Add($"#{shader.GetPropertyNameId(i)}:{shader.GetPropertyType(i)}");
             return string.Join(", ", parts);
@@ -274,9 +273,9 @@ internal static class ElementLook
     /// Everything in a copy that still carries an unmapped colour.
     /// A material with no colour property is reported with its shader's property ids.
     /// </summary>
-    public static System.Collections.Generic.List<string> Leftovers(GameObject copy, Palette p)
+    public static List<string> Leftovers(GameObject copy, Palette p)
     {
-        var found = new System.Collections.Generic.List<string>();
+        var found = new List<string>();
         _matIds ??= Array.ConvertAll(MatColors, Ids.Of);
         foreach (var r in copy.GetComponentsInChildren<Renderer>(true))
         {
@@ -305,14 +304,14 @@ internal static class ElementLook
             if (ps.main.startColor.mode == ParticleSystemGradientMode.Color && !p.IsMapped(c.r, c.g, c.b))
                 found.Add("particles " + ps.name + ": start colour not mapped");
         }
-        foreach (var v in copy.GetComponentsInChildren<UnityEngine.VFX.VisualEffect>(true))
+        foreach (var v in copy.GetComponentsInChildren<VisualEffect>(true))
             if (!KnowsVfx(v))
                 found.Add($"VFX graph {(v.visualEffectAsset == null ? "?" : v.visualEffectAsset.name)} on {v.name}: colours unknown, not recoloured");
         return found;
     }
 
     /// <summary>The gradient properties of a graph's colour sets, resolved by the graph's asset name.</summary>
-    public static int[] GradientIds(UnityEngine.VFX.VisualEffect v)
+    public static int[] GradientIds(VisualEffect v)
     {
         var asset = v.visualEffectAsset;
         // A graph without an asset uses the empty name, which has no gradients, so it gets an
@@ -320,13 +319,13 @@ internal static class ElementLook
         string name = asset == null ? "" : asset.name;
         if (GradIdsByAsset.TryGetValue(name, out var hit)) return hit;
         // Misses are cached too, so each asset name is resolved only once.
-        int[] ids = VfxGradients.TryGetValue(name, out var four) ? Array.ConvertAll(four, Ids.Of) : Array.Empty<int>();
+        int[] ids = VfxGradients.TryGetValue(name, out var names) ? Array.ConvertAll(names, Ids.Of) : Array.Empty<int>();
         GradIdsByAsset[name] = ids;
         return ids;
     }
 
     /// <summary>Remaps a graph's gradients and colour vectors; returns how many it changed.</summary>
-    public static int RestyleVfx(UnityEngine.VFX.VisualEffect v, Palette p)
+    public static int RestyleVfx(VisualEffect v, Palette p)
     {
         _colIds ??= Array.ConvertAll(VfxColors, Ids.Of);
         int n = 0;
@@ -373,7 +372,7 @@ internal static class ElementLook
     {
         _matIds ??= Array.ConvertAll(MatColors, Ids.Of);
         var shader = m.shader;
-        var set = new System.Collections.Generic.List<int>();
+        var set = new List<int>();
         // The known names are tried first; shader-declared colours follow without duplicates.
         foreach (var pid in _matIds) if (m.HasProperty(pid)) set.Add(pid);
         if (shader != null)
@@ -382,7 +381,7 @@ internal static class ElementLook
             // the warning appears once.
             if (!ShaderColorIds.TryGetValue(shader.Pointer, out var cached))
             {
-                var list = new System.Collections.Generic.List<int>();
+                var list = new List<int>();
                 try
                 {
                     int count = shader.GetPropertyCount();
@@ -449,14 +448,14 @@ internal static class ElementLook
         foreach (var kv in BySuffix)
         {
             if (!name.Contains(kv.Key)) continue;
-            foreach (var v in go.GetComponentsInChildren<UnityEngine.VFX.VisualEffect>(true))
+            foreach (var v in go.GetComponentsInChildren<VisualEffect>(true))
                 RestyleVfxFromAsset(v, kv.Value);
             return;
         }
     }
 
     /// <summary>Recolours a graph's gradients from the given palette. Only gradients whose key colours the map does not know are touched, so an already-recoloured copy passes through.</summary>
-    private static void RestyleVfxFromAsset(UnityEngine.VFX.VisualEffect v, Palette p)
+    private static void RestyleVfxFromAsset(VisualEffect v, Palette p)
     {
         foreach (var pid in GradientIds(v))
         {
@@ -491,8 +490,8 @@ internal static class ElementLook
         Darkened.Clear();
     }
 
-    private static readonly Palette EarthPalette = new() { Name = "Earth", Map = SpellBrigadeElements.Core.ElementPalette.Earth, IsMapped = SpellBrigadeElements.Core.ElementPalette.IsEarth };
-    private static readonly Palette AirPalette = new() { Name = "Air", Map = SpellBrigadeElements.Core.ElementPalette.Air, IsMapped = SpellBrigadeElements.Core.ElementPalette.IsAir };
+    private static readonly Palette EarthPalette = new() { Name = "Earth", Map = ElementPalette.Earth, IsMapped = ElementPalette.IsEarth };
+    private static readonly Palette AirPalette = new() { Name = "Air", Map = ElementPalette.Air, IsMapped = ElementPalette.IsAir };
     private static readonly Dictionary<string, Palette> BySuffix = new();
     private static readonly Dictionary<(nint, string), GameObject?> Cache = new();
     private static readonly Dictionary<(nint, string), Material> Materials = new();

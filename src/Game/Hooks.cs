@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Reflection;
 using HarmonyLib;
 using Il2CppInterop.Runtime;
+using SpellBrigadeElements.Core;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Localization.Settings;
 using UnityEngine.Rendering;
-using HImage = UnityEngine.UI.Image;
 
 namespace SpellBrigadeElements.Game
 {
@@ -40,7 +40,7 @@ namespace SpellBrigadeElements.Game
         /// Caps on how many times each case is logged, so a repeating failure doesn't flood the
         /// log.
         /// </summary>
-        private static int _logged, _hitErrors, _determineFixes, _resetterFixes, _analyticsErrors;
+        private static int _infusionsLogged, _hitErrors, _determineFixes, _resetterFixes, _analyticsErrors;
 
         /// <summary>
         /// The float colours and the hex strings below must stay in step: 0.69*255≈176=B0,
@@ -78,11 +78,11 @@ namespace SpellBrigadeElements.Game
                 new[] { typeof(ElementType) }, prefix: nameof(CreatePoolsPrefix));
             Patch("popup-dispose", typeof(DamagePopupFactory), nameof(DamagePopupFactory.DisposePoolsForElement),
                 new[] { typeof(ElementType) }, prefix: nameof(DisposePoolsPrefix));
-            // 800 is Harmony's Priority.First value, so this prefix runs ahead of lower-priority
-            // prefixes, and they see the amount left after the shield.
+            // Priority.First runs this prefix ahead of lower-priority prefixes, so they see the amount
+            // left after the shield.
             Patch("stoneskin-shield", typeof(PlayerHealthContainer), nameof(PlayerHealthContainer.RemoveHealthOnOwner),
                 new[] { typeof(float), typeof(DamageInfo) }, prefix: nameof(ShieldPrefix),
-                prefixPriority: 800);
+                prefixPriority: Priority.First);
             Patch("projectile-reset", typeof(TrailAndParticleResetter), nameof(TrailAndParticleResetter.Reset),
                 new Type[0], prefix: nameof(ResetterPrefix));
             Patch("random-element", typeof(RandomElementDeterminer), nameof(RandomElementDeterminer.Determine),
@@ -306,18 +306,18 @@ namespace SpellBrigadeElements.Game
             try
             {
                 // Combine gives null when the mod has no rule for this pair.
-                var combined = SpellBrigadeElements.Core.NewElements.Combine((int)currentElement, (int)newElement);
+                var combined = NewElements.Combine((int)currentElement, (int)newElement);
                 // while the test hotkeys switch elements, one new element simply replaces another
                 if (TestHotkeys.Switching && Elements.IsNew(currentElement) && Elements.IsNew(newElement))
                     combined = (int)newElement;
                 // No mod rule: the game combines the elements itself.
                 if (combined == null) return true;
                 // a pair is made only if combos are on
-                if (SpellBrigadeElements.Core.NewElements.IsPair(combined.Value) && !ModConfig.Combos.Value) return true;
+                if (NewElements.IsPair(combined.Value) && !ModConfig.Combos.Value) return true;
 
                 __result = (ElementType)combined.Value;
                 // Only the first ten combinations are logged.
-                if (_logged++ < 10) ModLog.Info($"Infusion: {Elements.Name(currentElement)} + {Elements.Name(newElement)} = {Elements.Name(__result)}.");
+                if (_infusionsLogged++ < 10) ModLog.Info($"Infusion: {Elements.Name(currentElement)} + {Elements.Name(newElement)} = {Elements.Name(__result)}.");
                 return false;
             }
             catch (System.Exception ex)
@@ -657,7 +657,7 @@ namespace SpellBrigadeElements.Game
                 if (__state == 0)
                 {
                     // a vanilla single element: the card gets the pair card text
-                    if (shopItem != null && SpellBrigadeElements.Core.NewElements.IsVanillaSingle((int)shopItem.Element))
+                    if (shopItem != null && NewElements.IsVanillaSingle((int)shopItem.Element))
                         ShopRules.WritePairCardText(__instance, shopItem.Element);
                     return;
                 }
@@ -697,7 +697,7 @@ namespace SpellBrigadeElements.Game
             {
                 if (Elements.IsNew(element))
                 {
-                    var pair = SpellBrigadeElements.Core.NewElements.PairName((int)element);
+                    var pair = NewElements.PairName((int)element);
                     // A pair shows its pair name; a single or double new element shows its display
                     // name.
                     UiText.Set(__instance.elementName, pair ?? Elements.DisplayName(element));
@@ -717,7 +717,7 @@ namespace SpellBrigadeElements.Game
                 var element = __instance.currentElement;
                 // Vanilla elements and a panel without a combined line are left to the game.
                 if (!Elements.IsNew(element) || __instance.combinedElements == null) return;
-                bool hybrid = SpellBrigadeElements.Core.NewElements.IsDouble((int)element) || SpellBrigadeElements.Core.NewElements.IsPair((int)element);
+                bool hybrid = NewElements.IsDouble((int)element) || NewElements.IsPair((int)element);
                 __instance.combinedElements.text = hybrid ? Elements.DisplayName(element) : "";
             }
             catch (System.Exception ex) { ModLog.ErrorThrottled("pause-combined", ex, Time.unscaledTime, 10f); }
@@ -730,7 +730,7 @@ namespace SpellBrigadeElements.Game
         {
             try
             {
-                var fix = SpellBrigadeElements.Core.MissingText.For(key);
+                var fix = MissingText.For(key);
                 // null: the mod has no text for this key, and the game's result stands.
                 if (fix == null) return;
 
