@@ -30,8 +30,8 @@ internal static class KitSelfTest
 
     private const string Mod = "Elements";
 
-    private const ElementType NoElement = (ElementType)0;
-    private const ElementType DarkElement = (ElementType)15;
+    private const ElementType NoElement = ElementType.None;
+    private const ElementType DarkElement = ElementType.Dark;
     private const StoreType InfusionStore = (StoreType)1;
 
     // Patches EnemyHealthContainer.RecordDamageDealtToEnemy, the method the game calls when an enemy

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Text;
 using SpellBrigadeElements.Core;
 
@@ -64,17 +63,17 @@ internal static class Registry
                     {
                         // If PairOf gives no value, the cast throws. The catch below then ends
                         // registration, and whatever was already added stays in the table.
-                        Add(table, (ElementType)NewElements.PairOf(101, other)!, Elements.Earth, (ElementType)other);
+                        Add(table, (ElementType)NewElements.PairOf(NewElements.Earth, other)!, Elements.Earth, (ElementType)other);
                     }
                     if (ModConfig.AirEnabled.Value)
                     {
-                        Add(table, (ElementType)NewElements.PairOf(103, other)!, Elements.Wind, (ElementType)other);
+                        Add(table, (ElementType)NewElements.PairOf(NewElements.Air, other)!, Elements.Wind, (ElementType)other);
                     }
                 }
                 // Earth with Wind goes in only when both new elements are there.
                 if (ModConfig.EarthEnabled.Value && ModConfig.AirEnabled.Value)
                 {
-                    Add(table, (ElementType)115, Elements.Earth, Elements.Wind);
+                    Add(table, (ElementType)NewElements.EarthAir, Elements.Earth, Elements.Wind);
                 }
             }
             // The count includes the entries just added.

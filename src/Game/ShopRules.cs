@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using Il2CppInterop.Runtime;
 using Il2CppInterop.Runtime.Injection;
@@ -85,9 +84,9 @@ internal static class ShopRules
             // Puts back the game's unlocked single elements the roll did not include; Offer skips
             // ones already present.
             if (combos)
-                foreach (int now in NewElements.VanillaSingles)
+                foreach (int single in NewElements.VanillaSingles)
                 {
-                    var element = (ElementType)now;
+                    var element = (ElementType)single;
                     if (Unlocked(generator, element)) Offer(items, template, element, spell, current);
                 }
         }
@@ -101,15 +100,15 @@ internal static class ShopRules
 
         if (EarthUnlocked())
         {
-            var eaCombo = NewElements.Combine((int)current, 101);
+            var earthCombo = NewElements.Combine((int)current, NewElements.Earth);
             // Combine gives null when the two cannot join; a result that is a pair needs
             // combinations on.
-            if (eaCombo != null && (combos || !NewElements.IsPair(eaCombo.Value)))
+            if (earthCombo != null && (combos || !NewElements.IsPair(earthCombo.Value)))
                 Offer(items, template, Elements.Earth, spell, current);
         }
         if (AirUnlocked())
         {
-            var airCombo = NewElements.Combine((int)current, 103);
+            var airCombo = NewElements.Combine((int)current, NewElements.Air);
             if (airCombo != null && (combos || !NewElements.IsPair(airCombo.Value)))
                 Offer(items, template, Elements.Wind, spell, current);
         }
@@ -173,7 +172,7 @@ internal static class ShopRules
         try
         {
             // Any failure here falls through to the plain text.
-            System.Nullable<int> whole = NewElements.Combine((int)current, (int)element);
+            int? whole = NewElements.Combine((int)current, (int)element);
             if (whole != null && NewElements.IsPair(whole.Value))
             {
                 WritePair(card, current, element, whole.Value);
@@ -186,10 +185,10 @@ internal static class ShopRules
         string name = Elements.IsWind(element) ? "Air" : "Earth";
         // For example the same element twice gives "Air + Air".
         string title = same ? name + " + " + name : name;
-        string more = Hex(card, element);
+        string hex = Hex(card, element);
         string description = same
-            ? CardTexts.Second(name, more, name, more, title, Hex(card, (ElementType)(Elements.IsWind(element) ? 104 : 102)), true)
-            : CardTexts.First(name, more);
+            ? CardTexts.Second(name, hex, name, hex, title, Hex(card, Elements.IsWind(element) ? Elements.WindDouble : Elements.EarthDouble), true)
+            : CardTexts.First(name, hex);
         Set(card.localizedTitle, title);
         Set(card.localizedDescription, description);
         if (card.fusionText != null) card.fusionText.text = title;

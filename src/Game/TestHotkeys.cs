@@ -44,7 +44,7 @@ internal static class TestHotkeys
 
         var stats = PlayerAccess.Local(Time.unscaledTime)?.stats;
         if (stats == null)
-        { ModLog.Info(key + $": only works in a mission, a moment after it starts."); return; }
+        { ModLog.Info($"{key}: only works in a mission, a moment after it starts."); return; }
 
         var spells = stats.GetEquippedSpells();
         SpellType? chosen = null;
@@ -61,13 +61,13 @@ internal static class TestHotkeys
             if (NewElements.IsVanillaSingle((int)stats.GetElement(spells[i]))) chosen = spells[i];
 
         // Last, a spell on the other new element.
-        bool newTree = false;
+        bool switching = false;
         for (int i = 0; i < spells.Count && !chosen.HasValue; i++)
         {
             var current = stats.GetElement(spells[i]);
             // Only a spell on the other of Earth and Air marks a switch.
             if (current == Elements.Earth || current == Elements.Wind)
-            { if (current != element) { chosen = spells[i]; newTree = true; } }
+            { if (current != element) { chosen = spells[i]; switching = true; } }
         }
 
         if (!chosen.HasValue)
@@ -77,7 +77,7 @@ internal static class TestHotkeys
         // Thrown rather than logged.
         if (improvements == null) throw new InvalidOperationException("the game's ImprovementsManager is missing");
         ModLog.Step($"{key}: AddSpellInfusion({chosen.Value}, {name})");
-        Switching = newTree;
+        Switching = switching;
         // Switching is set only for this call, and finally clears it even if the call throws.
         try { improvements.AddSpellInfusion(chosen.Value, element); }
         finally { Switching = false; }
