@@ -154,13 +154,13 @@ public static class ElementScale
     /// </summary>
     private sealed class Restore : System.IDisposable
     {
-        private readonly float _s;  // Strength
-        private readonly bool _n;   // NoLanding
+        private readonly float _strength;
+        private readonly bool _noLanding;
         private bool _done;
 
-        public Restore(float s, bool n)
+        public Restore(float strength, bool noLanding)
         {
-            (_s, _n) = (s, n);
+            (_strength, _noLanding) = (strength, noLanding);
         }
 
         public void Dispose()
@@ -169,7 +169,7 @@ public static class ElementScale
             // captured values back over whatever a later Set or scope has put there since.
             if (_done) return;
             _done = true;
-            (Strength, NoLanding) = (_s, _n);
+            (Strength, NoLanding) = (_strength, _noLanding);
         }
     }
 }

@@ -1,4 +1,3 @@
-using BepInEx;
 using UnityEngine;
 
 namespace SpellBrigadeElements.Game

@@ -47,17 +47,17 @@ internal static class PlayerAccess
     }
 
     /// <summary>Client ids that currently have a body, for a caller that matches graphs by client id.</summary>
-    public static System.Collections.Generic.IReadOnlyList<ulong> ClientIds(float now)
+    public static IReadOnlyList<ulong> ClientIds(float now)
     {
         // One shared list is refilled on every call, so the returned list changes with the next
         // call and must not be kept.
         Refresh(now);
-        Ids.Clear();
-        foreach (KeyValuePair<ulong, GameplayPlayerIdentity> pair in ByClient) { if (Alive(pair.Value)) { Ids.Add(pair.Key); } }
-        return Ids;
+        LiveIds.Clear();
+        foreach (KeyValuePair<ulong, GameplayPlayerIdentity> pair in ByClient) { if (Alive(pair.Value)) { LiveIds.Add(pair.Key); } }
+        return LiveIds;
     }
 
-    private static readonly List<ulong> Ids = new();
+    private static readonly List<ulong> LiveIds = new();
 
     /// <summary>True while the interop object behind the reference is not the destroyed, unregistered shell.</summary>
     private static bool Alive(GameplayPlayerIdentity? identity)
